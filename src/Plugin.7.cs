@@ -1,0 +1,733 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Object = UnityEngine.Object;
+using HarmonyLib;
+
+namespace PortalRenderSpike
+{
+    public partial class Plugin : BaseUnityPlugin
+    {
+        private void UpdateGrabThroughPortal()
+        {
+            // Grab-through runs only on the host or in singleplayer, and only while both portals
+            // exist and the traveller rework is on.
+            if (!_travellerRework || portalA == null || portalB == null)
+                return;
+            if (!SemiFunc.IsMasterClientOrSingleplayer())
+                return;
+            PhysGrabber grabber = PhysGrabber.instance;
+            PlayerAvatar pa = PlayerAvatar.instance;
+            if (grabber == null || pa == null || pa.localCamera == null)
+                return;
+            // While an object is held through a portal, the hover scan is skipped and the hover
+            // target is cleared, so a second object cannot be picked up at the same time.
+            if (_gtHeld != null)
+            {
+                HandleGrabThroughHeld(grabber, pa);
+                _gtHover = null;
+                _gtExitPortal = null;
+                return;
+            }
+            // Holding the portal gun or an ordinary grab turns off hover, so the cursor never
+            // changes for an object behind the portal.
+            if (LocalHeldPortalGun() != null || grabber.grabbed)
+            {
+                _gtHover = null;
+                return;
+            }
+            _gtHover = null;
+            _gtExitPortal = null;
+            Transform cam = pa.localCamera.GetOverrideTransform();
+            Vector3 eye = cam.position;
+            Vector3 camFwd = cam.forward;
+            int mask = GetPhysGrabberMask(grabber);
+            // Both portals are tried as the entry, and the first one that finds a grabbable object
+            // wins because of the break.
+            PortalLink[] array = new PortalLink[2] { portalA, portalB };
+            foreach (PortalLink entry in array)
+            {
+                PortalLink exit = GetOtherPortal(entry);
+                if (exit == null || exit.Quad == null || entry.Quad == null)
+                    continue;
+                if (!RayHitsPortalOval(eye, camFwd, entry, out var hitOnEntry, out var tA))
+                    continue;
+                // The total reach through a portal is 4 m, measured from the eye to the entry
+                // plane plus the distance beyond the exit.
+                if (tA > 4f)
+                    continue;
+                // Anything solid between the eye and the portal blocks the grab; the ray stops 0.1
+                // m short so that the portal's own wall is not counted.
+                if (Physics.Raycast(eye, camFwd, tA - 0.1f, mask, QueryTriggerInteraction.Ignore))
+                    continue;
+                // The mapped ray starts 0.05 m in front of the exit plane so that it does not hit
+                // the exit wall it starts on.
+                Vector3 virtPos = PortalMapPoint(hitOnEntry, entry, exit) + exit.Quad.forward * 0.05f;
+                Vector3 virtDir = (PortalMapQ(entry, exit) * camFwd).normalized;
+                // This is whatever reach is left after the entry leg; for example, tA = 2.5 leaves
+                // 1.5 m of ray beyond the exit.
+                float remaining = 4f - tA;
+                if (!(remaining <= 0.1f) && Physics.Raycast(virtPos, virtDir, out var farHit, remaining, mask, QueryTriggerInteraction.Ignore) && (bool)farHit.collider && farHit.collider.CompareTag("Phys Grab Object"))
+                {
+                    PhysGrabObject obj = farHit.collider.GetComponentInParent<PhysGrabObject>();
+                    // Kinematic bodies and anything that carries a portal gun are never offered
+                    // for grab-through.
+                    if (!(obj == null) && !(obj.rb == null) && !obj.rb.isKinematic && !(obj.GetComponentInChildren<PortalGunItem>() != null))
+                    {
+                        _gtHover = obj;
+                        _gtExitPortal = exit;
+                        _gtHoverHitOnEntry = hitOnEntry;
+                        _gtHoverTA = tA;
+                        _gtHoverFarDist = farHit.distance;
+                        Aim.instance?.SetState(Aim.State.Cursor);
+                        break;
+                    }
+                }
+            }
+            if (_gtHover != null && _gtExitPortal != null && SemiFunc.InputDown(InputKey.Grab))
+                BeginGrabThrough(grabber);
+        }
+
+        private void BeginGrabThrough(PhysGrabber grabber)
+        {
+            PhysGrabObject obj = _gtHover;
+            PortalLink exit = _gtExitPortal;
+            // Signed distance of the object's centre in front of the exit plane; more than 0.04 m
+            // in front counts as armed for a later crossing.
+            float side = Vector3.Dot(obj.midPoint - exit.Quad.position, exit.Quad.forward);
+            Traveller existing;
+            if (_travellers.TryGetValue(obj, out existing))
+            {
+                // Parity 1 marks the object as held through a portal; the 0.4 s grace covers the
+                // frames before the grabber reports the object as held.
+                existing.Parity = 1;
+                existing.Portal = exit;
+                existing.HeldThroughGraceUntil = Time.time + 0.4f;
+            }
+            else
+            {
+                existing = new Traveller
+                {
+                    Portal = exit,
+                    PrevSideZ = side,
+                    Armed = side > 0.04f,
+                    Parity = 1,
+                    HeldThroughGraceUntil = Time.time + 0.4f
+                };
+                OpenTravellerHole(obj, existing);
+                _travellers[obj] = existing;
+            }
+            grabber.OverrideGrab(obj, 0.15f);
+            grabber.OverrideAlwaysGrabbable(0.5f);
+            _gtHeld = obj;
+            // The held distance is the full path through the portal; for example, 1.5 m to the
+            // entry plus 2.0 m beyond the exit gives 3.5 m. It is forced for only the first 0.25
+            // s.
+            _gtDist = _gtHoverTA + _gtHoverFarDist;
+            _gtDistRefreshUntil = Time.time + 0.25f;
+            _gtAimLostTimer = 0f;
+            Log.LogInfo($"[PortalRenderSpike] Grab-through-portal: grabbed '{obj.name}' through the portal at through-dist {_gtDist:F1}m (real-space would have been {Vector3.Distance(PhysGrabber.instance.transform.position, obj.midPoint):F1}m).");
+        }
+
+        private void HandleGrabThroughHeld(PhysGrabber grabber, PlayerAvatar pa)
+        {
+            if (_gtHeld == null)
+                return;
+            bool holdBinding = (_gtTestMode || SemiFunc.InputHold(InputKey.Grab));
+            if (!holdBinding)
+            {
+                _gtHeld = null;
+                return;
+            }
+            PhysGrabObject grabbed = LocalHeldObject();
+            grabber.OverrideGrab(_gtHeld, 0.2f);
+            grabber.OverrideAlwaysGrabbable(0.5f);
+            if (Time.time < _gtDistRefreshUntil)
+                grabber.OverrideGrabDistance(_gtDist);
+            if (grabbed != _gtHeld)
+            {
+                // While the grace period is running, a mismatch is tolerated. An empty grab also
+                // keeps waiting, and only grabbing a different object ends the hold.
+                if (_travellers.TryGetValue(_gtHeld, out var refreshing) && refreshing.Parity == 1 && Time.time < refreshing.HeldThroughGraceUntil)
+                    return;
+                if (grabbed == null)
+                    return;
+                _gtHeld = null;
+                return;
+            }
+            if (grabber.physGrabBeam != null)
+            {
+                // The beam and grab-point renderers are switched off on every held frame, and each
+                // is touched only when it is enabled.
+                Renderer[] beamRenderers = grabber.physGrabBeam.GetComponentsInChildren<Renderer>();
+                foreach (Renderer r in beamRenderers)
+                {
+                    if (r.enabled)
+                        r.enabled = false;
+                }
+            }
+            if (grabber.physGrabPoint != null)
+            {
+                Renderer[] pointRenderers = grabber.physGrabPoint.GetComponentsInChildren<Renderer>();
+                foreach (Renderer r in pointRenderers)
+                {
+                    if (r.enabled)
+                        r.enabled = false;
+                }
+            }
+            // Parity 0 means the object is no longer held through a portal, so grab-through ends.
+            if (!_travellers.TryGetValue(_gtHeld, out var t) || t.Parity == 0)
+            {
+                _gtHeld = null;
+                return;
+            }
+            if (_gtTestMode)
+                return;
+            PortalLink entryPortal = GetOtherPortal(t.Portal);
+            // The aim has to stay on the entry portal's oval within 6 m, which is wider than the 4
+            // m pickup reach. Being off the oval for more than 0.25 s releases the object and
+            // blocks grabbing it for 0.3 s.
+            if (entryPortal != null && pa.localCamera != null && RayHitsPortalOval(pa.localCamera.GetOverrideTransform().position, pa.localCamera.GetOverrideTransform().forward, entryPortal, out _, out var tHit) && tHit <= 6f)
+            {
+                _gtAimLostTimer = 0f;
+                return;
+            }
+            _gtAimLostTimer += Time.deltaTime;
+            if (_gtAimLostTimer > 0.25f)
+            {
+                _gtHeld.OverrideGrabDisable(0.3f);
+                t.Parity = 0;
+                Log.LogInfo("[PortalRenderSpike] Grab-through released (aim left the portal).");
+                _gtHeld = null;
+            }
+        }
+
+        /// <summary>
+        /// This is a ray test against an ellipse on the portal plane. Only rays heading into the
+        /// front face count, so a denominator above -0.0001 rejects rays that are parallel or
+        /// arrive from behind. The semi-axes are 0.65 by 1.1; for example, x = 0.5 and y = 0.5
+        /// gives 0.59 + 0.21 = 0.80, which is inside.
+        /// </summary>
+        private bool RayHitsPortalOval(Vector3 origin, Vector3 dir, PortalLink portal, out Vector3 hit, out float t)
+        {
+            hit = Vector3.zero;
+            t = 0f;
+            if (portal?.Quad == null)
+                return false;
+            Vector3 n = portal.Quad.forward;
+            float denom = Vector3.Dot(dir, n);
+            if (denom > -0.0001f)
+                return false;
+            t = Vector3.Dot(portal.Quad.position - origin, n) / denom;
+            if (t <= 0f)
+                return false;
+            hit = origin + dir * t;
+            Vector3 offset = hit - portal.Quad.position;
+            float x = Vector3.Dot(offset, portal.Quad.right);
+            float y = Vector3.Dot(offset, portal.Quad.up);
+            float halfW = 0.65f;
+            float halfH = 1.1f;
+            return (x * x) / (halfW * halfW) + (y * y) / (halfH * halfH) <= 1f;
+        }
+
+        /// <summary>
+        /// Reads the grabber's private "mask" field through reflection, caching the FieldInfo. If
+        /// the field is missing, has another type or throws, it falls back to the Default and
+        /// PhysGrabObject layers.
+        /// </summary>
+        private int GetPhysGrabberMask(PhysGrabber grabber)
+        {
+            try
+            {
+                if (_physGrabberMaskField == null)
+                    _physGrabberMaskField = typeof(PhysGrabber).GetField("mask", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (_physGrabberMaskField != null)
+                {
+                    object mv = _physGrabberMaskField.GetValue(grabber);
+                    if (mv is LayerMask)
+                    {
+                        LayerMask lm = (LayerMask)mv;
+                        return lm.value;
+                    }
+                    if (mv is int)
+                    {
+                        int i = (int)mv;
+                        return i;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return LayerMask.GetMask("Default", "PhysGrabObject");
+        }
+
+        /// <summary>
+        /// The registration box (|z| &lt; 1.6 + half depth, |x| &lt; 1.0, |y| &lt; 2.3) is smaller
+        /// than the release box in AdvanceTraveller (2.2 + half depth, 1.45, 2.8). An object near
+        /// the edge therefore does not register and drop again on alternate frames.
+        /// </summary>
+        private void RegisterNearbyTravellers(PortalLink portal)
+        {
+            bool IsInCarriedSet(PhysGrabObject o) => _travellers.ContainsKey(o);
+
+            List<PhysGrabObject> objs;
+            try
+            {
+                objs = SemiFunc.PhysGrabObjectGetAllWithinRange(5f, portal.Quad.position, false, default(LayerMask));
+            }
+            catch
+            {
+                return;
+            }
+            foreach (PhysGrabObject obj in objs)
+            {
+                bool isEnemy = obj.GetComponentInParent<EnemyRigidbody>() != null;
+                // Enemies stay eligible even when their body is kinematic, while other kinematic
+                // objects are skipped.
+                if (!obj || obj.rb == null || (obj.rb.isKinematic && !isEnemy)) continue;
+                if (obj.GetComponentInChildren<PortalGunItem>() != null) continue;
+                if (IsInCarriedSet(obj)) continue;
+                Vector3 toObj = obj.midPoint - portal.Quad.position;
+                float z = Vector3.Dot(toObj, portal.Quad.forward);
+                float x = Vector3.Dot(toObj, portal.Quad.right);
+                float y = Vector3.Dot(toObj, portal.Quad.up);
+                float itemHalfDepth = ItemForwardHalfExtent(obj, portal);
+                if (Mathf.Abs(z) < 1.6f + itemHalfDepth && Mathf.Abs(x) < 1.0f && Mathf.Abs(y) < 2.3f)
+                {
+                    // Registering only starts tracking; no collisions are ignored until
+                    // AdvanceTraveller opens the hole.
+                    Traveller t = new Traveller
+                    {
+                        Portal = portal,
+                        PrevSideZ = z,
+                        Armed = z > TravellerCrossEps
+                    };
+                    _travellers[obj] = t;
+                    string parentName = (obj.transform.parent != null) ? obj.transform.parent.name : "<none>";
+                    var ancestorPGO = (obj.transform.parent != null) ? obj.transform.parent.GetComponentInParent<PhysGrabObject>() : null;
+                    Log.LogInfo($"[TRAV-REG] '{obj.name}' on {portal.Quad.name}: z={z:F2}m speed={(obj.rb != null ? obj.rb.velocity.magnitude : 0f):F1}m/s (track-only; hole opens at the opening) parent='{parentName}' ancestorPGO={(ancestorPGO != null ? ancestorPGO.name : "<none>")}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Half the depth of the world bounds box along the portal normal. For example, extents
+        /// (0.2, 0.5, 0.3) give 0.3 for normal (0, 0, 1), and 0.12 + 0.24 = 0.36 for normal (0.6,
+        /// 0, 0.8). Only the first child collider is measured, and 0.35 is used when there is none.
+        /// </summary>
+        private static float ItemForwardHalfExtent(PhysGrabObject obj, PortalLink portal)
+        {
+            Collider c = obj.GetComponentInChildren<Collider>();
+            if (c == null)
+                return 0.35f;
+            Vector3 e = c.bounds.extents;
+            Vector3 nrm = portal.Quad.forward;
+            return Mathf.Abs(e.x * nrm.x) + Mathf.Abs(e.y * nrm.y) + Mathf.Abs(e.z * nrm.z);
+        }
+
+        /// <summary>
+        /// Each entry expires at its stored time; only an object that is still listed and has
+        /// dropped to y ≤ -40 gets moved.
+        /// </summary>
+        private void RescueFallenPortalItems()
+        {
+            if (_portalContactUntil.Count == 0 || !SemiFunc.IsMasterClientOrSingleplayer())
+                return;
+            try
+            {
+                // Removals are collected and applied after the loop, because the dictionary cannot
+                // change while it is being enumerated.
+                List<PhysGrabObject> clear = null;
+                foreach (var kv in _portalContactUntil)
+                {
+                    PhysGrabObject obj = kv.Key;
+                    if (!obj || obj.rb == null || Time.time > kv.Value)
+                    {
+                        (clear ?? (clear = new List<PhysGrabObject>())).Add(obj);
+                        continue;
+                    }
+                    if (obj.transform.position.y > -40f)
+                        continue;
+                    TruckSafetySpawnPoint safe = TruckSafetySpawnPoint.instance;
+                    if (!safe)
+                        continue;
+                    if (_travellers.TryGetValue(obj, out var t))
+                    {
+                        // The hole is closed before the teleport, so the ignored wall collisions
+                        // are restored and the object stops being tracked.
+                        CloseTravellerHole(t);
+                        _travellers.Remove(obj);
+                    }
+                    float fallY = obj.transform.position.y;
+                    // Protection lasts 1 s so that the teleport and the landing cannot damage the
+                    // object.
+                    obj.OverrideIndestructible(1f);
+                    PhysGrabObjectImpactDetector impact = obj.GetComponent<PhysGrabObjectImpactDetector>();
+                    if (impact != null)
+                        impact.ImpactDisable(1f);
+                    obj.Teleport(safe.transform.position, safe.transform.rotation);
+                    obj.rb.velocity = Vector3.zero;
+                    obj.rb.angularVelocity = Vector3.zero;
+                    Plugin.Log.LogWarning($"[PortalRenderSpike] [FALL-RESCUE] '{obj.name}' fell to y={fallY:F1} after a portal pass; moved to the truck.");
+                    (clear ?? (clear = new List<PhysGrabObject>())).Add(obj);
+                }
+                if (clear != null)
+                    foreach (PhysGrabObject obj in clear)
+                        _portalContactUntil.Remove(obj);
+            }
+            catch (Exception e)
+            {
+                if (!_fallRescueErrorLogged)
+                {
+                    _fallRescueErrorLogged = true;
+                    Plugin.Log.LogError("[PortalRenderSpike] fall rescue failed: " + e);
+                }
+                // Any exception logs once and drops every entry, so a failure is not repeated on
+                // each frame.
+                _portalContactUntil.Clear();
+            }
+        }
+
+        private void AdvanceTraveller(PhysGrabObject obj, Traveller t)
+        {
+            // Enemies are left out of the damage protection; every other traveller is refreshed
+            // for 0.3 s on each call.
+            if (obj.GetComponentInParent<EnemyRigidbody>() == null)
+            {
+                obj.OverrideIndestructible(0.3f);
+                PhysGrabObjectImpactDetector impact = obj.GetComponent<PhysGrabObjectImpactDetector>();
+                if (impact != null)
+                    impact.ImpactDisable(0.3f);
+            }
+            Vector3 off = obj.midPoint - t.Portal.Quad.position;
+            float z = Vector3.Dot(off, t.Portal.Quad.forward);
+            float x = Vector3.Dot(off, t.Portal.Quad.right);
+            float y = Vector3.Dot(off, t.Portal.Quad.up);
+            float itemHalfDepth = ItemForwardHalfExtent(obj, t.Portal);
+            // An object held through a portal skips the leave-area check, so it stays tracked
+            // however far it is carried beyond the exit.
+            bool heldThrough = t.Parity == 1 && ((LocalHeldObject() == obj) || (Time.time < t.HeldThroughGraceUntil));
+            if (!heldThrough)
+            {
+                // Left the portal's surroundings: close the hole and stop tracking.
+                if (Mathf.Abs(z) > 2.2f + itemHalfDepth || Mathf.Abs(x) > 1.45f || Mathf.Abs(y) > 2.8f)
+                {
+                    CloseTravellerHole(t);
+                    _travellers.Remove(obj);
+                    return;
+                }
+            }
+            bool centerInOval = Mathf.Abs(z) < itemHalfDepth + 0.5f && Mathf.Abs(x) < 0.95f && Mathf.Abs(y) < 1.4f;
+            // True when the portal faces mostly up or down (|dot| > 0.7); such portals open the
+            // hole for a centred object without needing inbound speed.
+            bool heading = Mathf.Abs(Vector3.Dot(t.Portal.Quad.forward, Vector3.up)) > 0.7f;
+            float velAlongEntry = ((obj.rb != null) ? Vector3.Dot(obj.rb.velocity, -t.Portal.Quad.forward) : 0f);
+
+            bool heldThroughBinding = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
+            // Parity falls back to 0 as soon as nobody is grabbing, and this happens before the
+            // wantHole test reads it.
+            if (t.Parity == 1 && !heldThroughBinding)
+                t.Parity = 0;
+            bool wantHole = (centerInOval && (heading || velAlongEntry > 0.1f || heldThroughBinding)) || t.Parity == 1;
+            if (wantHole && !t.HoleOpen)
+            {
+                OpenTravellerHole(obj, t);
+                t.HoleOpen = true;
+            }
+            else if (!wantHole && t.HoleOpen)
+            {
+                CloseTravellerHole(t);
+                t.HoleOpen = false;
+            }
+            if (heldThroughBinding && centerInOval && Time.time >= _swapDiagThrottle)
+            {
+                _swapDiagThrottle = Time.time + 0.4f;
+                Plugin.Log.LogInfo($"[SWAP-DIAG] '{obj.name}' z={z:F2} x={x:F2} y={y:F2} halfDepth={itemHalfDepth:F2} hole={t.HoleOpen} armed={t.Armed} wallOpened={t.WallOpened} parity={t.Parity} inSpd={velAlongEntry:F1}");
+            }
+            // An object is armed at 0.04 m in front, and a swap needs -0.04 m behind. The 0.08 m
+            // dead band stops swaps from jittering at the plane.
+            if (z > 0.04f)
+                t.Armed = true;
+            UpdateRenderClone(obj, t, z);
+
+            bool enemyEscort = obj.GetComponentInParent<EnemyRigidbody>() != null;
+            bool centerInHalo = Mathf.Abs(x) < 0.65f && Mathf.Abs(y) < 1.1f;
+            bool fitsToCross = enemyEscort || t.WallOpened;
+            float itemSwapCD;
+            bool itemSwapBusy = itemTeleportCooldownUntil.TryGetValue(obj, out itemSwapCD) && Time.time < itemSwapCD;
+            bool entryWeld = t.Armed && z < -0.04f && fitsToCross;
+            bool graceShortfall = heldThrough && z < -0.04f && fitsToCross;
+            // Swaps are spaced by 0.1 s per traveller and by a 0.25 s cooldown per object.
+            if ((entryWeld || graceShortfall) && !itemSwapBusy && Time.time - t.LastSwapTime > 0.1f)
+            {
+                PortalLink other = GetOtherPortal(t.Portal);
+                if (other != null)
+                {
+                    // The exit position is clamped into the 0.65 × 1.1 oval when the centre was
+                    // outside it or when the swap comes from the grace path.
+                    bool clampedToHalo = graceShortfall || !centerInHalo;
+                    float snapX = clampedToHalo ? Mathf.Clamp(x, -0.65f, 0.65f) : x;
+                    float snapY = clampedToHalo ? Mathf.Clamp(y, -1.1f, 1.1f) : y;
+                    TeleportPhysGrabObject(obj, t.Portal, other, obj.midPoint, snapX, snapY);
+                    t.Portal = other;
+                    t.Armed = false;
+                    t.LastSwapTime = Time.time;
+                    itemTeleportCooldownUntil[obj] = Time.time + 0.25f;
+                    // Parity flips on every swap, so two swaps in a row restore the earlier value.
+                    t.Parity ^= 1;
+                    if (LocalHeldObject() == obj)
+                        RemapTravellerPuller();
+                    // The side distance is measured again against the new portal, because the old
+                    // value refers to the other plane.
+                    Vector3 wOff = obj.midPoint - other.Quad.position;
+                    t.PrevSideZ = Vector3.Dot(wOff, other.Quad.forward);
+                    return;
+                }
+            }
+
+            float itemHalfDepth2 = ItemForwardHalfExtent(obj, t.Portal);
+            float crossVel = (obj.rb != null) ? Vector3.Dot(obj.rb.velocity, t.Portal.Quad.forward) : 0f;
+            // This is the deep-penetration rescue. It runs when the object is more than its half
+            // depth plus 0.3 m behind the plane, is not held, and is not already moving back out
+            // at 0.25 m/s or faster.
+            if (obj.rb != null && z < -(itemHalfDepth2 + 0.3f) && t.Parity == 0 && !itemSwapBusy
+                && Time.time - t.LastSwapTime > 0.1f && crossVel < 0.25f)
+            {
+                PortalLink other = GetOtherPortal(t.Portal);
+                bool forceSwap = t.WallOpened && other != null;
+                if (!t.VanishLogged)
+                {
+                    t.VanishLogged = true;
+                    Plugin.Log.LogWarning($"[PortalRenderSpike] [VOID-RESCUE] '{obj.name}' pierced z={z:F2} x={x:F2} y={y:F2} | gates: Armed={t.Armed} centerInOval={centerInHalo} fitsToCross={fitsToCross} WallOpened={t.WallOpened} objSwapCd={itemSwapBusy} | action={(forceSwap ? "force-swap" : "bounce-back")}");
+                }
+                if (forceSwap)
+                {
+                    float snapX = Mathf.Clamp(x, -0.65f, 0.65f);
+                    float snapY = Mathf.Clamp(y, -1.1f, 1.1f);
+                    TeleportPhysGrabObject(obj, t.Portal, other, obj.midPoint, snapX, snapY);
+                    t.Portal = other;
+                    t.Armed = false;
+                    t.LastSwapTime = Time.time;
+                    itemTeleportCooldownUntil[obj] = Time.time + 0.25f;
+                    t.Parity ^= 1;
+                    Vector3 wOff = obj.midPoint - other.Quad.position;
+                    t.PrevSideZ = Vector3.Dot(wOff, other.Quad.forward);
+                    return;
+                }
+                // Pushes the object to 0.5 m in front of the plane; for example, z = -0.8 moves it
+                // 1.3 m forward. The velocity component along the normal is then removed.
+                Vector3 outPoint = obj.rb.position + t.Portal.Quad.forward * (0.5f - z);
+                obj.Teleport(outPoint, obj.rb.rotation);
+                obj.rb.velocity -= Vector3.Project(obj.rb.velocity, t.Portal.Quad.forward);
+                obj.OverrideIndestructible(0.4f);
+                PhysGrabObjectImpactDetector impact = obj.GetComponent<PhysGrabObjectImpactDetector>();
+                if (impact != null)
+                    impact.ImpactDisable(0.4f);
+                t.PrevSideZ = Vector3.Dot(obj.midPoint - t.Portal.Quad.position, t.Portal.Quad.forward);
+                return;
+            }
+
+            t.PrevSideZ = z;
+        }
+
+        /// <summary>
+        /// The set is both portals' hit and trim colliders, rim colliders only while the object is
+        /// grabbed, and the local player's non-trigger colliders. The method always returns true,
+        /// so WallOpened is true after every open.
+        /// </summary>
+        private bool CollectHoleEnv(PhysGrabObject obj, List<Collider> env)
+        {
+            if (portalA?.Hit != null) env.Add(portalA.Hit);
+            if (portalB?.Hit != null) env.Add(portalB.Hit);
+            if (portalA != null)
+            {
+                foreach (Collider c in portalA.TrimColliders)
+                {
+                    if (c != null) env.Add(c);
+                }
+            }
+            if (portalB != null)
+            {
+                foreach (Collider c in portalB.TrimColliders)
+                {
+                    if (c != null) env.Add(c);
+                }
+            }
+            bool holdingOffAxisObject = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
+            if (holdingOffAxisObject)
+            {
+                if (portalA?.RimCollider != null)
+                {
+                    foreach (Collider c in portalA.RimCollider.GetComponentsInChildren<Collider>())
+                    {
+                        if (c != null) env.Add(c);
+                    }
+                }
+                if (portalB?.RimCollider != null)
+                {
+                    foreach (Collider c in portalB.RimCollider.GetComponentsInChildren<Collider>())
+                    {
+                        if (c != null) env.Add(c);
+                    }
+                }
+            }
+            PlayerController pc = PlayerController.instance;
+            if (pc != null)
+            {
+                foreach (Collider c in pc.GetComponentsInChildren<Collider>())
+                {
+                    if (c != null && !c.isTrigger) env.Add(c);
+                }
+            }
+            return true;
+        }
+
+        private void OpenTravellerHole(PhysGrabObject obj, Traveller t)
+        {
+            Collider[] cols = Array.FindAll(obj.GetComponentsInChildren<Collider>(),
+                c => c != null && c.enabled && !c.isTrigger);
+            // The previous list is cleared before it is refilled.
+            t.IgnoredEnv.Clear();
+            t.WallOpened = CollectHoleEnv(obj, t.IgnoredEnv);
+            foreach (Collider ic in cols)
+            {
+                foreach (Collider ec in t.IgnoredEnv)
+                {
+                    if (ec != null) Physics.IgnoreCollision(ic, ec, true);
+                }
+            }
+            t.HoleCols = cols;
+            if (obj.rb != null)
+            {
+                t.Body = obj.rb;
+                t.PrevMaxDepen = obj.rb.maxDepenetrationVelocity;
+                // The original depenetration speed is kept for CloseTravellerHole, which restores
+                // it; -1 there marks that nothing is saved.
+                obj.rb.maxDepenetrationVelocity = 2f;
+            }
+        }
+
+        /// <summary>
+        /// Calling this twice does nothing the second time, because the arrays are empty and
+        /// PrevMaxDepen is -1. Destroyed colliders are skipped.
+        /// </summary>
+        private void CloseTravellerHole(Traveller t)
+        {
+            foreach (Collider ic in t.HoleCols)
+            {
+                if (ic == null) continue;
+                foreach (Collider ec in t.IgnoredEnv)
+                {
+                    if (ec != null) Physics.IgnoreCollision(ic, ec, false);
+                }
+            }
+            if (t.Body != null && t.PrevMaxDepen >= 0f)
+            {
+                t.Body.maxDepenetrationVelocity = t.PrevMaxDepen;
+                t.PrevMaxDepen = -1f;
+                t.Body = null;
+            }
+            t.HoleOpen = false;
+            t.HoleCols = Array.Empty<Collider>();
+            t.IgnoredEnv.Clear();
+            if (t.RenderClone != null)
+            {
+                Object.Destroy(t.RenderClone);
+                t.RenderClone = null;
+            }
+        }
+
+        private void UpdateRenderClone(PhysGrabObject obj, Traveller t, float z)
+        {
+            PortalLink exitPortal = GetOtherPortal(t.Portal);
+            float halfDepth = ItemForwardHalfExtent(obj, t.Portal);
+            // A clone exists only while the object straddles the plane (|z| < half depth), and it
+            // is destroyed otherwise.
+            if (exitPortal == null || !(Mathf.Abs(z) < halfDepth))
+            {
+                if (t.RenderClone != null)
+                {
+                    Object.Destroy(t.RenderClone);
+                    t.RenderClone = null;
+                }
+                return;
+            }
+            // A failed build is never retried for this traveller.
+            if (t.RenderCloneFailed)
+            {
+                return;
+            }
+            if (t.RenderClone == null)
+            {
+                t.RenderClone = BuildRenderClone(obj);
+            }
+            if (t.RenderClone == null)
+            {
+                t.RenderCloneFailed = true;
+                return;
+            }
+            Quaternion q = PortalMapQ(t.Portal, exitPortal);
+            t.RenderClone.transform.SetPositionAndRotation(PortalMapPoint(obj.transform.position, t.Portal, exitPortal), q * obj.transform.rotation);
+            if (GetSliceShader() != null)
+            {
+                Vector3 n = exitPortal.Quad.forward;
+                // The plane is stored as (n, -n·p), so its dot product with (position, 1) gives
+                // the signed distance from the exit plane.
+                Vector4 plane = new Vector4(n.x, n.y, n.z, -Vector3.Dot(n, exitPortal.Quad.position));
+                Renderer[] rs = t.RenderClone.GetComponentsInChildren<Renderer>();
+                foreach (Renderer r in rs)
+                {
+                    // Reading r.materials gives per-renderer material instances, so the plane is
+                    // set only on this clone.
+                    Material[] mats = r.materials;
+                    foreach (Material m in mats)
+                    {
+                        if (m != null) m.SetVector("_PortalSlicePlane", plane);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The lookup runs once: the bundle by name, then any bundle shader whose name contains
+        /// "PortalSlice", then Shader.Find. An unsupported shader is dropped after logging, and the
+        /// clone is then drawn unsliced.
+        /// </summary>
+        private Shader GetSliceShader()
+        {
+            if (_sliceShaderTried)
+                return _sliceShader;
+            _sliceShaderTried = true;
+            AssetBundle b = LoadVisualsBundle();
+            if (b != null)
+            {
+                _sliceShader = (b.LoadAsset<Shader>("PortalSlice") ?? b.LoadAsset<Shader>("Custom/PortalSlice"));
+                if (_sliceShader == null)
+                {
+                    foreach (Shader s in b.LoadAllAssets<Shader>())
+                    {
+                        if (s != null && s.name.Contains("PortalSlice"))
+                        {
+                            _sliceShader = s;
+                            break;
+                        }
+                    }
+                }
+            }
+            if (_sliceShader == null)
+                _sliceShader = Shader.Find("Custom/PortalSlice");
+            Log.LogInfo("[PortalRenderSpike] render-clone slice shader: " + ((_sliceShader != null && _sliceShader.isSupported) ? "loaded (emerging half will be SLICED)" : "not found -> un-sliced clone (fallback)") + ".");
+            if (_sliceShader != null && !_sliceShader.isSupported)
+                _sliceShader = null;
+            return _sliceShader;
+        }
+    }
+}
