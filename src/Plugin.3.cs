@@ -514,7 +514,7 @@ namespace PortalRenderSpike
             return CreatePortalAt(name, pos, rot, wallHit.collider);
         }
 
-        private PortalLink CreatePortalAt(string name, Vector3 pos, Quaternion rot, Collider wallCollider)
+        private PortalLink CreatePortalAt(string name, Vector3 pos, Quaternion rot, Collider wallCollider = null)
         {
             GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
             quad.name = name;

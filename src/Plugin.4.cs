@@ -428,7 +428,7 @@ public partial class Plugin : BaseUnityPlugin
         _viewmodel = UnityEngine.Object.Instantiate(prefab);
         _viewmodel.name = "PortalGunViewmodel(rt)";
         _viewmodel.transform.SetParent(cam.transform, false);
-        _viewmodel.transform.localPosition = new Vector3(0.42f, -0.15f, 0.42f);
+        _viewmodel.transform.localPosition = VmBasePos;
         _viewmodel.transform.localRotation = Quaternion.Euler(-90f, 180f, 0f);
         _viewmodel.transform.localScale = Vector3.one;
         _viewmodelAnimator = _viewmodel.GetComponentInChildren<Animator>();

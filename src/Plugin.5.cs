@@ -113,6 +113,86 @@ namespace PortalRenderSpike
         }
 
         /// <summary>
+        /// The voice counterpart of RelaySoundThroughPortals, called for every avatar each frame.
+        /// Another player's voice is heard out of the far portal when the talker and the local
+        /// listener are each within PortalSoundRelayRange of a different portal and that way is
+        /// shorter than the direct one; its gain falls from 1 at the portal to 0 at the range.
+        /// Otherwise the voice is put back where it was on the avatar at full gain.
+        /// </summary>
+        public void RoutePlayerVoice(PlayerAvatar avatar)
+        {
+            // The local player's own voice is never moved.
+            if (avatar == null || avatar == PlayerAvatar.instance) { return; }
+            AudioSource voice = avatar.voiceSource;
+            if (voice == null) { return; }
+            Transform voiceT = voice.transform;
+            bool moved = _voiceHomeLocalPos.TryGetValue(voice, out Vector3 home);
+            PortalLink a = portalA;
+            PortalLink b = portalB;
+            if (a != null && b != null && a.Quad != null && b.Quad != null)
+            {
+                Camera cam = FindPlayerCamera();
+                PlayerAvatar local = PlayerAvatar.instance;
+                if (cam != null || local != null)
+                {
+                    // The talker's point is where its voice sits on the avatar (its mouth), so a
+                    // moved voice is measured from its saved place.
+                    Vector3 talker = moved && voiceT.parent != null ? voiceT.parent.TransformPoint(home) : voiceT.position;
+                    Vector3 listener = cam != null ? cam.transform.position : local.transform.position;
+                    // Both ways through the pair are tried; the shorter one wins, and only if it
+                    // beats the direct way.
+                    float best = Vector3.Distance(talker, listener);
+                    PortalLink near = null;
+                    PortalLink far = null;
+                    float talkerToNear = 0f;
+                    for (int i = 0; i < 2; i++)
+                    {
+                        PortalLink n = i == 0 ? a : b;
+                        PortalLink f = i == 0 ? b : a;
+                        float toNear = Vector3.Distance(talker, n.Quad.position);
+                        float fromFar = Vector3.Distance(listener, f.Quad.position);
+                        if (toNear <= PortalSoundRelayRange && fromFar <= PortalSoundRelayRange && toNear + fromFar < best)
+                        {
+                            best = toNear + fromFar;
+                            near = n;
+                            far = f;
+                            talkerToNear = toNear;
+                        }
+                    }
+                    if (near != null)
+                    {
+                        // The local position is saved before the first move, so the voice goes
+                        // back exactly where the game had it.
+                        if (!moved) { _voiceHomeLocalPos[voice] = voiceT.localPosition; }
+                        voiceT.position = MapPointThroughPortal(talker, near, far);
+                        GetVoiceGain(voice).Gain = Mathf.Clamp01(1f - talkerToNear / PortalSoundRelayRange);
+                        return;
+                    }
+                }
+            }
+            // Only a voice this method moved is put back, so an unrouted voice costs no writes.
+            if (moved)
+            {
+                voiceT.localPosition = home;
+                _voiceHomeLocalPos.Remove(voice);
+            }
+            if (_voiceGains.TryGetValue(voice, out PortalVoiceGain gain) && gain != null) { gain.Gain = 1f; }
+        }
+
+        /// <summary>
+        /// The voice's gain filter, added to its GameObject the first time it is routed and cached
+        /// so later frames skip the component lookup.
+        /// </summary>
+        private PortalVoiceGain GetVoiceGain(AudioSource voice)
+        {
+            if (_voiceGains.TryGetValue(voice, out PortalVoiceGain gain) && gain != null) { return gain; }
+            gain = voice.GetComponent<PortalVoiceGain>();
+            if (gain == null) { gain = voice.gameObject.AddComponent<PortalVoiceGain>(); }
+            _voiceGains[voice] = gain;
+            return gain;
+        }
+
+        /// <summary>
         /// The exit's right axis is negated because the exit faces the opposite way, the up offset
         /// carries over unchanged, and the point is pushed 0.5 m out of the exit face. A sound 1 m
         /// along A's right maps 1 m along B's negative right, 0.5 m in front of B.
@@ -237,6 +317,77 @@ namespace PortalRenderSpike
                 linkSelfTestRoutine = null;
             }
             DestroyFlashlightProxy();
+        }
+
+        private void ClearAllTravellers()
+        {
+            // Every hole is closed before the set is emptied, so no wall stays ignored by an
+            // object that is no longer tracked.
+            foreach (Traveller t in _travellers.Values) { CloseTravellerHole(t); }
+            _travellers.Clear();
+        }
+
+        /// <summary>
+        /// Closes the hole UpdateHeldItemStraddle opened for the held item, turning back on every
+        /// collision it turned off; the held item is then no longer counted as past the plane.
+        /// </summary>
+        private void CloseAllItemHoles()
+        {
+            if (_heldItemHole != null) { CloseTravellerHole(_heldItemHole); }
+            _heldItemHole = null;
+            _heldItemHoleObject = null;
+            _heldItemPastPlane = false;
+        }
+
+        /// <summary>
+        /// Runs before a portal moves or the pair is cleared. An item whose centre is in a
+        /// portal's opening and whose back has sunk past the wall face (0.05 m behind the quad)
+        /// would be left inside the wall once the hole is gone, so it is despawned. The Portal Gun,
+        /// the item the local player holds (its grab pulls it back out), enemies and players are
+        /// never despawned.
+        /// </summary>
+        private void DestroyStraddlers()
+        {
+            // Only the master client or a singleplayer game despawns, as in EnforceSingleton.
+            if (!SemiFunc.IsMasterClientOrSingleplayer()) { return; }
+            PhysGrabObject held = LocalHeldObject();
+            List<PhysGrabObject> doomed = new List<PhysGrabObject>();
+            foreach (PortalLink portal in new[] { portalA, portalB })
+            {
+                if (portal == null || portal.Quad == null) { continue; }
+                List<PhysGrabObject> objs;
+                try
+                {
+                    objs = SemiFunc.PhysGrabObjectGetAllWithinRange(5f, portal.Quad.position, false, default(LayerMask));
+                }
+                catch { continue; }
+                foreach (PhysGrabObject obj in objs)
+                {
+                    if (!obj || obj == held || doomed.Contains(obj)) { continue; }
+                    if (obj.GetComponentInChildren<PortalGunItem>() != null || obj.GetComponentInParent<EnemyRigidbody>() != null || obj.GetComponentInParent<PlayerAvatar>() != null) { continue; }
+                    Vector3 off = obj.midPoint - portal.Quad.position;
+                    float z = Vector3.Dot(off, portal.Quad.forward);
+                    float halfDepth = ItemForwardHalfExtent(obj, portal);
+                    bool inOpening = Mathf.Abs(Vector3.Dot(off, portal.Quad.right)) < 0.65f && Mathf.Abs(Vector3.Dot(off, portal.Quad.up)) < 1.1f;
+                    // Front still out of the plane, back more than TravellerCrossEps past the wall
+                    // face; an item merely resting against the wall is left alone.
+                    if (inOpening && z > -halfDepth && z - halfDepth < -(InsetFromWall + TravellerCrossEps)) { doomed.Add(obj); }
+                }
+            }
+            foreach (PhysGrabObject obj in doomed)
+            {
+                if (_travellers.TryGetValue(obj, out Traveller t))
+                {
+                    CloseTravellerHole(t);
+                    _travellers.Remove(obj);
+                }
+                Log.LogWarning($"[PortalRenderSpike] STRADDLER: '{obj.name}' was left across a portal's plane as the portal moves or clears - despawned so it is not stuck in the wall.");
+                // Despawned the way EnforceSingleton despawns: through the impact detector when
+                // there is one, else a plain Destroy.
+                PhysGrabObjectImpactDetector det = obj.GetComponent<PhysGrabObjectImpactDetector>();
+                if (det != null) { det.DestroyObject(false); }
+                else { UnityEngine.Object.Destroy(obj.gameObject); }
+            }
         }
 
         private GameObject CreateShowcaseMarker(Vector3 pos)
@@ -430,6 +581,98 @@ namespace PortalRenderSpike
             CheckPhysGrabObjectsNearPortal(portalB, portalA);
         }
 
+        /// <summary>
+        /// Legacy item pass: an object whose centre is in the opening (the height widened by
+        /// ItemPortalYSlack, for items rolling along the floor under a raised portal), less than
+        /// ItemProximityTeleportDepth in front, moving in and fitting the oval is sent out of the
+        /// other portal before it reaches the wall, and then left alone for TeleportCooldownSeconds.
+        /// </summary>
+        private void CheckPhysGrabObjectsNearPortal(PortalLink from, PortalLink to)
+        {
+            List<PhysGrabObject> objs;
+            try
+            {
+                // The same scan radius as RegisterNearbyTravellers.
+                objs = SemiFunc.PhysGrabObjectGetAllWithinRange(5f, from.Quad.position, false, default(LayerMask));
+            }
+            catch { return; }
+            // The item the local player holds is carried by UpdateHeldItemStraddle instead.
+            PhysGrabObject held = LocalHeldObject();
+            foreach (PhysGrabObject obj in objs)
+            {
+                if (!obj || obj.rb == null || obj.rb.isKinematic || obj == held) { continue; }
+                if (obj.GetComponentInChildren<PortalGunItem>() != null) { continue; }
+                if (travellerIgnoreUntil.ContainsKey(obj.GetInstanceID())) { continue; }
+                Vector3 off = obj.midPoint - from.Quad.position;
+                float z = Vector3.Dot(off, from.Quad.forward);
+                float x = Vector3.Dot(off, from.Quad.right);
+                float y = Vector3.Dot(off, from.Quad.up);
+                if (Mathf.Abs(x) >= 0.65f || Mathf.Abs(y) >= 1.1f + ItemPortalYSlack) { continue; }
+                if (z <= 0f || z >= ItemProximityTeleportDepth) { continue; }
+                // Moving in at more than 0.1 m/s, as AdvanceTraveller asks, so an item resting in
+                // front of the portal is not sent through.
+                if (Vector3.Dot(obj.rb.velocity, -from.Quad.forward) <= 0.1f) { continue; }
+                if (!ItemFitsOval(obj, from)) { continue; }
+                // The height is clamped into the opening so an item taken in by the slack still
+                // comes out of the exit's opening, not out of its wall.
+                TeleportPhysGrabObject(obj, from, to, obj.midPoint, x, Mathf.Clamp(y, -1.1f, 1.1f));
+                travellerIgnoreUntil[obj.GetInstanceID()] = Time.time + TeleportCooldownSeconds;
+            }
+        }
+
+        /// <summary>
+        /// The item's box (in its own frame) turned into the portal's frame: its half extents
+        /// across the portal's right and up axes must put the box's corner inside the 0.65 x 1.1
+        /// oval. An item with no solid collider has nothing to catch on the rim and fits.
+        /// </summary>
+        private static bool ItemFitsOval(PhysGrabObject obj, PortalLink portal)
+        {
+            if (obj == null || portal?.Quad == null) { return false; }
+            if (!TryGetItemLocalExtents(obj, out Vector3 half, out _)) { return true; }
+            Transform t = obj.transform;
+            // The local half axes in world space (scale included), projected on each portal axis.
+            Vector3 ax = t.TransformVector(new Vector3(half.x, 0f, 0f));
+            Vector3 ay = t.TransformVector(new Vector3(0f, half.y, 0f));
+            Vector3 az = t.TransformVector(new Vector3(0f, 0f, half.z));
+            Vector3 right = portal.Quad.right;
+            Vector3 up = portal.Quad.up;
+            float across = Mathf.Abs(Vector3.Dot(ax, right)) + Mathf.Abs(Vector3.Dot(ay, right)) + Mathf.Abs(Vector3.Dot(az, right));
+            float upward = Mathf.Abs(Vector3.Dot(ax, up)) + Mathf.Abs(Vector3.Dot(ay, up)) + Mathf.Abs(Vector3.Dot(az, up));
+            return (across * across) / (0.65f * 0.65f) + (upward * upward) / (1.1f * 1.1f) <= 1f;
+        }
+
+        /// <summary>
+        /// The box around the item's enabled solid colliders in its own frame: each collider's
+        /// world bounds corners are taken into the item's local space. False when it has none.
+        /// </summary>
+        private static bool TryGetItemLocalExtents(PhysGrabObject obj, out Vector3 halfExtents, out Vector3 centre)
+        {
+            halfExtents = Vector3.zero;
+            centre = Vector3.zero;
+            if (obj == null) { return false; }
+            bool any = false;
+            Vector3 min = Vector3.zero;
+            Vector3 max = Vector3.zero;
+            foreach (Collider c in obj.GetComponentsInChildren<Collider>())
+            {
+                if (c == null || !c.enabled || c.isTrigger) { continue; }
+                Bounds b = c.bounds;
+                for (int i = 0; i < 8; i++)
+                {
+                    // Bits 0, 1 and 2 of i pick the low or high side on x, y and z.
+                    Vector3 corner = new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
+                    Vector3 local = obj.transform.InverseTransformPoint(corner);
+                    min = any ? Vector3.Min(min, local) : local;
+                    max = any ? Vector3.Max(max, local) : local;
+                    any = true;
+                }
+            }
+            if (!any) { return false; }
+            halfExtents = (max - min) * 0.5f;
+            centre = (max + min) * 0.5f;
+            return true;
+        }
+
         private void UpdateTravellers()
         {
             // Without a full pair no traveller can continue, so any leftovers are cleared on every
@@ -587,5 +830,10 @@ namespace PortalRenderSpike
             Log.LogInfo($"[HOLSTER-TEST] portalMode after simulated holster={modeAfterHolster}(want T) => holster-persistence {(modeAfterHolster ? "WORKS ✓" : "CHECK ✗")}");
             StartCoroutine(EnemyShoveSelfTest());
         }
+
+        // The local position each routed voice had on its avatar before RoutePlayerVoice first
+        // moved it; an entry exists only while the voice is moved.
+        private readonly Dictionary<AudioSource, Vector3> _voiceHomeLocalPos = new Dictionary<AudioSource, Vector3>();
+        private readonly Dictionary<AudioSource, PortalVoiceGain> _voiceGains = new Dictionary<AudioSource, PortalVoiceGain>();
     }
 }

@@ -434,7 +434,9 @@ namespace PortalRenderSpike
             bool heldThroughBinding = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
             // Parity falls back to 0 as soon as nobody is grabbing, and this happens before the
             // wantHole test reads it.
-            if (t.Parity == 1 && !heldThroughBinding)
+            // Not during the held-through grace, which covers the frames before the grabber
+            // reports a grab-through as held (BeginGrabThrough).
+            if (t.Parity == 1 && !heldThroughBinding && Time.time >= t.HeldThroughGraceUntil)
                 t.Parity = 0;
             bool wantHole = (centerInOval && (heading || velAlongEntry > 0.1f || heldThroughBinding)) || t.Parity == 1;
             if (wantHole && !t.HoleOpen)
@@ -697,6 +699,39 @@ namespace PortalRenderSpike
         }
 
         /// <summary>
+        /// A look-alike of the item for the exit side: a new tree with a MeshFilter and
+        /// MeshRenderer copy of each enabled mesh renderer, sharing its mesh and materials, and no
+        /// collider, body or script, so it can never be grabbed or collide. Null when the item has
+        /// nothing to draw.
+        /// </summary>
+        private static GameObject BuildRenderClone(PhysGrabObject obj)
+        {
+            Transform src = obj.transform;
+            Quaternion toLocal = Quaternion.Inverse(src.rotation);
+            GameObject root = null;
+            foreach (MeshRenderer r in obj.GetComponentsInChildren<MeshRenderer>())
+            {
+                MeshFilter mf = r != null ? r.GetComponent<MeshFilter>() : null;
+                if (mf == null || mf.sharedMesh == null || !r.enabled)
+                    continue;
+                if (root == null)
+                    root = new GameObject(obj.name + " (portal clone)");
+                GameObject part = new GameObject(r.name);
+                part.layer = r.gameObject.layer;
+                part.transform.SetParent(root.transform, false);
+                // The root keeps unit scale, so each part holds its offset from the item's pivot
+                // in world units and its world scale; UpdateRenderClone then moves the root by the
+                // item's pose alone.
+                part.transform.localPosition = toLocal * (r.transform.position - src.position);
+                part.transform.localRotation = toLocal * r.transform.rotation;
+                part.transform.localScale = r.transform.lossyScale;
+                part.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
+                part.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
+            }
+            return root;
+        }
+
+        /// <summary>
         /// The lookup runs once: the bundle by name, then any bundle shader whose name contains
         /// "PortalSlice", then Shader.Find. An unsupported shader is dropped after logging, and the
         /// clone is then drawn unsliced.
@@ -729,5 +764,227 @@ namespace PortalRenderSpike
                 _sliceShader = null;
             return _sliceShader;
         }
+
+        /// <summary>
+        /// The partner of portalA or portalB; null for a portal that is no longer one of the pair
+        /// (re-fired or cleared), so state kept for it is not carried anywhere.
+        /// </summary>
+        private PortalLink GetOtherPortal(PortalLink portal)
+        {
+            if (portal == null)
+                return null;
+            if (portal == portalA)
+                return portalB;
+            if (portal == portalB)
+                return portalA;
+            return null;
+        }
+
+        /// <summary>
+        /// A point carried through the pair with the portal cameras' mapping (ComputeMirroredPose):
+        /// a point 1 m behind from's face comes out 1 m in front of to's, its right offset negated.
+        /// </summary>
+        private static Vector3 PortalMapPoint(Vector3 point, PortalLink from, PortalLink to)
+        {
+            ComputeMirroredPose(point, Quaternion.identity, from.Quad.position, from.Quad.rotation, to.Quad.position, to.Quad.rotation, out Vector3 mapped, out _);
+            return mapped;
+        }
+
+        /// <summary>
+        /// The pair's turn from the same mapping: it takes a direction into from's face to one out
+        /// of to's, and is applied on the left of a rotation or a vector.
+        /// </summary>
+        private static Quaternion PortalMapQ(PortalLink from, PortalLink to)
+        {
+            ComputeMirroredPose(from.Quad.position, Quaternion.identity, from.Quad.position, from.Quad.rotation, to.Quad.position, to.Quad.rotation, out _, out Quaternion turn);
+            return turn;
+        }
+
+        /// <summary>
+        /// Sends an item out of <paramref name="to"/>. Its centre comes out at the entry offset (x,
+        /// y) mapped as MapPointThroughPortal maps it (right negated, up kept), its half depth plus
+        /// 0.05 m in front of the exit face so no part is left in the exit's wall; the pivot keeps
+        /// its offset to the centre <paramref name="point"/>. Rotation, velocity and spin are
+        /// turned through the pair, and the outward speed is raised to at least MinExitSpeed.
+        /// </summary>
+        private void TeleportPhysGrabObject(PhysGrabObject obj, PortalLink from, PortalLink to, Vector3 point, float x, float y)
+        {
+            if (obj == null || obj.rb == null || from?.Quad == null || to?.Quad == null)
+                return;
+            Rigidbody rb = obj.rb;
+            Quaternion turn = PortalMapQ(from, to);
+            // The turn takes from's normal onto the reverse of to's, so the depth along to's
+            // normal afterwards is the depth along from's normal now.
+            float clearance = ItemForwardHalfExtent(obj, from) + 0.05f;
+            Vector3 exitCentre = to.Quad.position + to.Quad.right * -x + to.Quad.up * y + to.Quad.forward * clearance;
+            Vector3 oldPos = rb.position;
+            Vector3 exitPos = exitCentre + turn * (oldPos - point);
+            Vector3 oldVel = rb.velocity;
+            Vector3 newVel = turn * oldVel;
+            // Only the outward part is raised, so an item thrown in keeps its speed while one
+            // pushed in slowly still leaves the exit.
+            float outward = Vector3.Dot(newVel, to.Quad.forward);
+            if (outward < MinExitSpeed)
+                newVel += to.Quad.forward * (MinExitSpeed - outward);
+            Vector3 newAngVel = turn * rb.angularVelocity;
+            obj.Teleport(exitPos, turn * rb.rotation);
+            if (!rb.isKinematic)
+            {
+                rb.velocity = newVel;
+                rb.angularVelocity = newAngVel;
+            }
+            // The impact detector takes the new velocity as the previous one, so the jump is not
+            // read as a hit.
+            MakeImpactContinuous(obj, newVel, newAngVel);
+            // An item that falls out of the world within FallRescueWindow is moved to the truck.
+            _portalContactUntil[obj] = Time.time + FallRescueWindow;
+            Log.LogInfo($"[PortalRenderSpike] Item teleport: '{obj.name}' {from.Quad.name} -> {to.Quad.name} at offset ({x:F2}, {y:F2}): pos {oldPos} -> {exitPos}, speed {oldVel.magnitude:F2} -> {newVel.magnitude:F2} m/s ({Vector3.Dot(newVel, to.Quad.forward):F2} outward).");
+        }
+
+        /// <summary>
+        /// Legacy path for the item the local player holds (the traveller path carries it while it
+        /// is on). In a portal's opening and fitting the oval, its colliders ignore the walls (a
+        /// hole) so it can enter; once its centre is past the plane it comes out of the partner
+        /// and stays held, its pull point carried through the pair (RemapHeldItemPuller). Pulled
+        /// back into the partner it comes home the same way. Dropped, or taken back out of the
+        /// opening, the hole closes and the pull point is left alone. Never the Portal Gun.
+        /// </summary>
+        private void UpdateHeldItemStraddle()
+        {
+            void Release()
+            {
+                CloseAllItemHoles();
+                _heldItemStraddlePortal = null;
+            }
+            PhysGrabObject held = LocalHeldObject();
+            bool eligible = !_travellerRework && held != null && held.rb != null && LocalHeldPortalGun() == null
+                && SemiFunc.IsMasterClientOrSingleplayer();
+            // A straddle kept for another item, or for a portal that was re-fired, is dropped.
+            if (!eligible || (_heldItemHoleObject != null && _heldItemHoleObject != held)
+                || (_heldItemStraddlePortal != null && GetOtherPortal(_heldItemStraddlePortal) == null))
+                Release();
+            if (!eligible)
+                return;
+            // The centre in a portal's frame: right, up, and depth in front of it.
+            Vector3 Local(PortalLink p)
+            {
+                Vector3 o = held.midPoint - p.Quad.position;
+                return new Vector3(Vector3.Dot(o, p.Quad.right), Vector3.Dot(o, p.Quad.up), Vector3.Dot(o, p.Quad.forward));
+            }
+            PortalLink near = _heldItemStraddlePortal;
+            if (near == null)
+            {
+                foreach (PortalLink p in new[] { portalA, portalB })
+                {
+                    if (p?.Quad == null)
+                        continue;
+                    Vector3 l = Local(p);
+                    // Opened from the front only, just before the item reaches the wall.
+                    if (l.z > 0f && l.z < ItemForwardHalfExtent(held, p) + 0.25f && Mathf.Abs(l.x) < 0.65f && Mathf.Abs(l.y) < 1.1f
+                        && ItemFitsOval(held, p))
+                    {
+                        near = p;
+                        break;
+                    }
+                }
+                if (near == null)
+                    return;
+                _heldItemHole = new Traveller { Portal = near };
+                OpenTravellerHole(held, _heldItemHole);
+                _heldItemHoleObject = held;
+                _heldItemStraddlePortal = near;
+                Log.LogInfo($"[PortalRenderSpike] HELD-STRADDLE: '{held.name}' in {near.Quad.name}'s opening - hole open so it can pass while held.");
+            }
+            // Renewed while the straddle lasts, as UpdateTravellers does, so the grab is not lost
+            // at the jump.
+            PhysGrabber.instance?.OverrideAlwaysGrabbable(0.5f);
+            // After a jump the centre may still be read from before it, so nothing is checked
+            // until the swap cooldown has run out.
+            if (itemTeleportCooldownUntil.TryGetValue(held, out float busyUntil) && Time.time < busyUntil)
+                return;
+            PortalLink exit = GetOtherPortal(near);
+            if (_heldItemPastPlane)
+            {
+                Vector3 e = Local(exit);
+                if (e.z >= 0f)
+                    return;
+                // Pulled back through the partner: it comes out of the portal it went in by
+                // (clamped into the opening, wherever it met the plane) and the pull point is
+                // carried home with it.
+                TeleportPhysGrabObject(held, exit, near, held.midPoint, Mathf.Clamp(e.x, -0.65f, 0.65f), Mathf.Clamp(e.y, -1.1f, 1.1f));
+                CarryPullPoint(exit, near);
+                _heldItemPastPlane = false;
+                itemTeleportCooldownUntil[held] = Time.time + 0.25f;
+                return;
+            }
+            Vector3 n = Local(near);
+            bool inOpening = Mathf.Abs(n.x) < 0.65f && Mathf.Abs(n.y) < 1.1f;
+            if (inOpening && n.z < 0f)
+            {
+                TeleportPhysGrabObject(held, near, exit, held.midPoint, n.x, n.y);
+                // The physics steps left in this frame already pull it on the far side.
+                CarryPullPoint(near, exit);
+                _heldItemPastPlane = true;
+                itemTeleportCooldownUntil[held] = Time.time + 0.25f;
+                return;
+            }
+            // Taken back out of the opening on the near side (a wider depth than the opening
+            // test, so the hole does not flicker at its edge).
+            if (!inOpening || n.z > ItemForwardHalfExtent(held, near) + 0.5f)
+                Release();
+        }
+
+        /// <summary>
+        /// LateUpdate, after the grabber's own Update has set its pull point: for the held item on
+        /// the far side of the pair, the point is carried through, so the grabber pulls it where
+        /// the player sees it through the portal. An item held through by the traveller path
+        /// (Parity 1) is carried from its portal's partner to its portal.
+        /// </summary>
+        private void RemapHeldItemPuller()
+        {
+            PhysGrabObject held = LocalHeldObject();
+            if (held == null)
+                return;
+            if (_travellers.TryGetValue(held, out Traveller t))
+            {
+                if (t.Parity == 1)
+                    CarryPullPoint(GetOtherPortal(t.Portal), t.Portal);
+                return;
+            }
+            if (_heldItemPastPlane && _heldItemHoleObject == held)
+                CarryPullPoint(_heldItemStraddlePortal, GetOtherPortal(_heldItemStraddlePortal));
+        }
+
+        /// <summary>
+        /// Right after AdvanceTraveller swapped the held item: its portal is now the one it came
+        /// out of, so the pull point is carried from the partner to it, the way the item went
+        /// (out to the far side, or back home when Parity returned to 0). The physics steps left
+        /// in this frame then pull it on its new side; later frames are RemapHeldItemPuller's.
+        /// </summary>
+        private void RemapTravellerPuller()
+        {
+            PhysGrabObject held = LocalHeldObject();
+            if (held != null && _travellers.TryGetValue(held, out Traveller t))
+                CarryPullPoint(GetOtherPortal(t.Portal), t.Portal);
+        }
+
+        /// <summary>The grabber's pull point carried from one portal's side to the other's.</summary>
+        private static void CarryPullPoint(PortalLink from, PortalLink to)
+        {
+            Transform grabPoint = PhysGrabber.instance != null ? PhysGrabber.instance.physGrabPoint : null;
+            if (grabPoint == null || from?.Quad == null || to?.Quad == null)
+                return;
+            grabPoint.position = PortalMapPoint(grabPoint.position, from, to);
+        }
+
+        private readonly Dictionary<PhysGrabObject, Traveller> _travellers = new Dictionary<PhysGrabObject, Traveller>();
+        // Until when an object counts as having passed a portal, for RescueFallenPortalItems.
+        private readonly Dictionary<PhysGrabObject, float> _portalContactUntil = new Dictionary<PhysGrabObject, float>();
+        // Until when an object may not swap again (0.25 s after each swap).
+        private readonly Dictionary<PhysGrabObject, float> itemTeleportCooldownUntil = new Dictionary<PhysGrabObject, float>();
+        // The hole UpdateHeldItemStraddle opened for the held item, and that item; CloseAllItemHoles
+        // undoes it.
+        private Traveller _heldItemHole;
+        private PhysGrabObject _heldItemHoleObject;
     }
 }

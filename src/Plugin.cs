@@ -406,6 +406,131 @@ namespace PortalRenderSpike
             foreach (int id in expired)
                 travellerIgnoreUntil.Remove(id);
         }
+        private bool CheckCrossingAndTeleport(PortalLink from, PortalLink to, ref bool wasInFront, PlayerController player)
+        {
+            if (from?.Quad == null || to?.Quad == null || player == null) return false;
+            // The zone that ZONE-DIAG logs: the player's centre in the portal's frame, within the
+            // opening (half the width; half the height plus PortalYSlack) and just in front of it.
+            Vector3 rel = player.transform.position + Vector3.up * PlayerCenterHeightOffset - from.Quad.position;
+            float x = Vector3.Dot(rel, from.Quad.right);
+            float y = Vector3.Dot(rel, from.Quad.up);
+            float z = Vector3.Dot(rel, from.Quad.forward);
+            bool inOpening = Mathf.Abs(x) < PortalWidth * 0.5f && Mathf.Abs(y) < PortalHeight * 0.5f + PortalYSlack;
+            bool inZone = inOpening && z > 0f && z < ProximityTeleportDepth;
+            // A player who was in front last step and is behind now went through the plane between
+            // two steps. Only a step's travel behind the plane counts, so being moved far behind
+            // the wall (a respawn) is not taken for a walk through the opening.
+            float stepReach = ProximityTeleportDepth + (player.rb != null ? player.rb.velocity.magnitude * Time.fixedDeltaTime : 0f);
+            bool crossed = wasInFront && z <= 0f && z > -stepReach && inOpening;
+            wasInFront = z > 0f;
+            // In seamless mode the hole lets the player walk up to the plane, so only the crossing
+            // teleports; otherwise the wall stops the player in the zone, which teleports.
+            if (!crossed && (seamlessPlayer || !inZone)) return false;
+            DoTeleport(from, to, player);
+            return true;
+        }
+        private void DoTeleport(PortalLink from, PortalLink to, PlayerController pc)
+        {
+            if (pc == null || from?.Quad == null || to?.Quad == null) return;
+            Rigidbody rb = pc.rb;
+            Vector3 oldPos = pc.transform.position;
+            Vector3 oldVel = rb != null ? rb.velocity : Vector3.zero;
+            // The portal cameras' mapping: with identity as the facing, the mapped rotation is the
+            // pair's turn itself, applied below to the velocity and the view.
+            ComputeMirroredPose(oldPos, Quaternion.identity, from.Quad.position, from.Quad.rotation, to.Quad.position, to.Quad.rotation, out Vector3 mappedPos, out Quaternion turn);
+            // The mapped point lies as far behind the exit as the player was in front of the
+            // entry; its depth is replaced by ExitInsetDistance out of the exit face, beyond the
+            // exit's own zone, so the player is not sent straight back.
+            Vector3 newPos = mappedPos + to.Quad.forward * (ExitInsetDistance - Vector3.Dot(mappedPos - to.Quad.position, to.Quad.forward));
+            Vector3 newVel = turn * oldVel;
+            // Only the outward part is raised, so a walk or fall into the portal keeps its speed
+            // while a player standing in the zone still leaves the exit.
+            float outward = Vector3.Dot(newVel, to.Quad.forward);
+            if (outward < MinExitSpeed) newVel += to.Quad.forward * (MinExitSpeed - outward);
+            if (rb != null)
+            {
+                rb.position = newPos;
+                rb.velocity = newVel;
+            }
+            pc.transform.position = newPos;
+            Camera cam = FindPlayerCamera();
+            if (cam != null && CameraAim.Instance != null)
+                CameraAim.Instance.SetPlayerAim(turn * cam.transform.rotation, true);
+            teleportCooldownUntil = Time.time + TeleportCooldownSeconds;
+            // Both sides are taken afresh from the new position, so the step after the cooldown
+            // does not read the jump itself as a crossing.
+            if (portalA != null)
+                wasInFrontOfA = Vector3.Dot(newPos - portalA.Quad.position, portalA.Quad.forward) > 0f;
+            if (portalB != null)
+                wasInFrontOfB = Vector3.Dot(newPos - portalB.Quad.position, portalB.Quad.forward) > 0f;
+            Log.LogInfo(string.Format("[PortalRenderSpike] Teleported player {0} -> {1}: pos {2} -> {3} (delta {4}), velocity {5} -> {6} (speed {7:F2} -> {8:F2}), view turned {9:F0} deg.",
+                from.Quad.name, to.Quad.name, oldPos, newPos, newPos - oldPos, oldVel, newVel, oldVel.magnitude, newVel.magnitude, Quaternion.Angle(Quaternion.identity, turn)));
+        }
+        private void UpdatePlayerHole(PlayerController player)
+        {
+            if (!seamlessPlayer || player == null)
+            {
+                if (_playerHoles.Count > 0) CloseAllPlayerHoles(player);
+                return;
+            }
+            // A hole of a portal that was re-fired or removed is closed first; left open, its
+            // wall would stay passable with no portal on it.
+            foreach (PortalLink gone in _playerHoles.Keys.Where(l => l != portalA && l != portalB).ToList())
+                ClosePlayerHole(gone);
+            foreach (PortalLink link in new[] { portalA, portalB })
+            {
+                if (link?.Quad == null) continue;
+                // The opening of the crossing check, a little deeper than its zone so the wall
+                // gives way before the player's body meets it. The hole opens only from the front
+                // and stays open just behind the plane until the crossing teleports; a player in
+                // the room behind the wall gets no hole.
+                Vector3 rel = player.transform.position + Vector3.up * PlayerCenterHeightOffset - link.Quad.position;
+                float z = Vector3.Dot(rel, link.Quad.forward);
+                const float holeDepth = ProximityTeleportDepth + 0.2f;
+                bool open = _playerHoles.ContainsKey(link);
+                bool inside = Mathf.Abs(Vector3.Dot(rel, link.Quad.right)) < PortalWidth * 0.5f
+                    && Mathf.Abs(Vector3.Dot(rel, link.Quad.up)) < PortalHeight * 0.5f + PortalYSlack
+                    && z < holeDepth && z > (open ? -holeDepth : 0f);
+                if (inside && !open)
+                {
+                    var pairs = new List<(Collider, Collider)>();
+                    // ClearProtrudingTrim's rays may list the wall itself too; the set keeps one
+                    // pair per collider.
+                    var walls = new HashSet<Collider>(link.TrimColliders);
+                    if (link.Hit != null) walls.Add(link.Hit);
+                    foreach (Collider pcol in player.GetComponentsInChildren<Collider>())
+                    {
+                        // Only solid contacts block the walk; triggers are left alone.
+                        if (pcol == null || pcol.isTrigger) continue;
+                        foreach (Collider wall in walls)
+                        {
+                            if (wall == null) continue;
+                            Physics.IgnoreCollision(pcol, wall, true);
+                            pairs.Add((pcol, wall));
+                        }
+                    }
+                    _playerHoles[link] = pairs;
+                }
+                else if (!inside && open)
+                {
+                    ClosePlayerHole(link);
+                }
+            }
+        }
+        private void ClosePlayerHole(PortalLink link)
+        {
+            foreach ((Collider pcol, Collider wall) in _playerHoles[link])
+                if (pcol != null && wall != null) Physics.IgnoreCollision(pcol, wall, false);
+            _playerHoles.Remove(link);
+        }
+        private void CloseAllPlayerHoles(PlayerController pc)
+        {
+            // The holes remember their collider pairs, so pc is not needed to undo them and may
+            // be null (no player yet, or already gone); pairs with a destroyed collider are
+            // skipped.
+            foreach (PortalLink link in _playerHoles.Keys.ToList())
+                ClosePlayerHole(link);
+        }
         private void LateUpdate()
         {
             UpdateFlashlightProxy();
@@ -472,6 +597,9 @@ namespace PortalRenderSpike
         private bool _activeGunWasSet;
         private bool seamlessPlayer = false;
         private bool seamlessItems = false;
+        // The collisions each portal's walk-through hole turned off (player collider, wall or
+        // trim), so exactly those are turned back on.
+        private readonly Dictionary<PortalLink, List<(Collider, Collider)>> _playerHoles = new Dictionary<PortalLink, List<(Collider, Collider)>>();
         private PortalLink _heldItemStraddlePortal;
         private bool _heldItemPastPlane;
         /// <summary>
@@ -530,20 +658,28 @@ namespace PortalRenderSpike
         private AssetBundle _visualsBundle;
         private bool _visualsBundleTried;
         private GameObject _viewmodel;
+        private int _viewmodelLayer;
         private Camera _viewmodelCam;
         private Animator _viewmodelAnimator;
         private bool _forceViewmodel;
         private float _vmRecoil;
+        private float _vmDrawT;
+        // The view model's rest local position under the camera; the draw, sway and recoil
+        // offsets are added to it, and the anim test checks that it settles back here.
+        private static readonly Vector3 VmBasePos = new Vector3(0.42f, -0.15f, 0.42f);
         private Renderer[] _hiddenWorldGunRenderers;
         private const string ViewmodelPrefabName = "PortalGunViewmodel";
         private const string ViewmodelDrawClip = "v_portalgun_ARM|@draw";
         private const string ViewmodelFireClip = "v_portalgun_ARM|@fire1";
         private const string WorldModelPrefabName = "PortalGunWorldModel";
+        private readonly HashSet<int> _reskinnedGuns = new HashSet<int>();
         private const float PortalSoundRelayRange = 12f;
         private float _sightRelayTimer;
         private const float SightRelayInterval = 0.25f;
         private const float PortalSightRange = 10f;
         private EnemyVision[] _visionCache;
+        // Starts at -infinity so the first sight relay builds the cache.
+        private float _visionCacheAge = float.NegativeInfinity;
         private const float NearClipOffset = 0.05f;
         private const float NearClipLimit = 0.2f;
         private PhysGrabObject _gtHover;
