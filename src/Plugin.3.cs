@@ -559,6 +559,9 @@ namespace PortalRenderSpike
                         cam.cullingMask |= 1 << layer;
                     }
                 }
+                // The copied mask includes the view model's layer, which the player camera renders;
+                // the portal views leave it out, as EnsureViewmodel does for portals it finds.
+                if (_viewmodel != null && _viewmodelLayer > 0) cam.cullingMask &= ~(1 << _viewmodelLayer);
                 LogPlayerAvatarRenderers();
             }
             else

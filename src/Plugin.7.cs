@@ -434,9 +434,7 @@ namespace PortalRenderSpike
             bool heldThroughBinding = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
             // Parity falls back to 0 as soon as nobody is grabbing, and this happens before the
             // wantHole test reads it.
-            // Not during the held-through grace, which covers the frames before the grabber
-            // reports a grab-through as held (BeginGrabThrough).
-            if (t.Parity == 1 && !heldThroughBinding && Time.time >= t.HeldThroughGraceUntil)
+            if (t.Parity == 1 && !heldThroughBinding)
                 t.Parity = 0;
             bool wantHole = (centerInOval && (heading || velAlongEntry > 0.1f || heldThroughBinding)) || t.Parity == 1;
             if (wantHole && !t.HoleOpen)

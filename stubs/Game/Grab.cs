@@ -40,6 +40,8 @@ public class PhysGrabber : MonoBehaviour
         _override = target;
         _overrideUntil = Time.time + time;
         _overrideGrabRelease = grabRelease;
+        // The grab starts at once: the object is held (and lists this grabber) from this call on.
+        Hold(target);
     }
 
     // While active, a held object's grab-disable does not make the grabber let go.
@@ -60,22 +62,25 @@ public class PhysGrabber : MonoBehaviour
             want = null;
         }
 
+        Hold(want);
         Transform cam = ViewTransform();
-        if (!ReferenceEquals(want, grabbedPhysGrabObject))
-        {
-            if (grabbedPhysGrabObject != null) grabbedPhysGrabObject.playerGrabbing.Remove(this);
-            grabbedPhysGrabObject = want;
-            if (want != null)
-            {
-                if (!want.playerGrabbing.Contains(this)) want.playerGrabbing.Add(this);
-                _distance = Vector3.Distance(cam.position, want.midPoint);
-            }
-            // The beam and orb show when a grab starts and hide when it ends.
-            foreach (var r in physGrabBeam.GetComponentsInChildren<Renderer>()) r.enabled = want != null;
-            foreach (var r in physGrabPoint.GetComponentsInChildren<Renderer>()) r.enabled = want != null;
-        }
-        grabbed = grabbedPhysGrabObject != null;
         physGrabPoint.position = cam.position + cam.forward * _distance;
+    }
+
+    void Hold(PhysGrabObject want)
+    {
+        if (ReferenceEquals(want, grabbedPhysGrabObject)) return;
+        if (grabbedPhysGrabObject != null) grabbedPhysGrabObject.playerGrabbing.Remove(this);
+        grabbedPhysGrabObject = want;
+        if (want != null)
+        {
+            if (!want.playerGrabbing.Contains(this)) want.playerGrabbing.Add(this);
+            _distance = Vector3.Distance(ViewTransform().position, want.midPoint);
+        }
+        grabbed = want != null;
+        // The beam and orb show when a grab starts and hide when it ends.
+        foreach (var r in physGrabBeam.GetComponentsInChildren<Renderer>()) r.enabled = want != null;
+        foreach (var r in physGrabPoint.GetComponentsInChildren<Renderer>()) r.enabled = want != null;
     }
 
     // A plain spring towards the grab point, at most 8 m/s (so a pull alone is never an impact).

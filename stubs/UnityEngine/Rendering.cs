@@ -387,13 +387,15 @@ public sealed class AssetBundle : Object
         if (m_Loaded.TryGetValue(i, out var o)) return o;
         var (t, path) = m_Entries[i];
         string n = Short(path);
-        if (t == typeof(GameObject)) o = GameObject.CreateAsset(n);
+        if (t == typeof(GameObject))
+        {
+            // A blank model: one renderer drawing an empty mesh.
+            var go = GameObject.CreateAsset(n);
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = n };
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            o = go;
+        }
         else if (t == typeof(Shader)) o = new Shader(n);
-        else if (t == typeof(Material)) o = new Material(Shader.Find("Standard"));
-        else if (t == typeof(Texture2D) || t == typeof(Texture)) o = new Texture2D(2, 2);
-        else if (t == typeof(AudioClip)) o = AudioClip.Create(n, 1, 1, 44100, false);
-        else if (typeof(ScriptableObject).IsAssignableFrom(t)) o = ScriptableObject.CreateInstance(t);
-        else if (typeof(Component).IsAssignableFrom(t)) o = GameObject.CreateAsset(n).AddComponent(t);
         else o = (Object)Activator.CreateInstance(t, true);
         o.name = n;
         return m_Loaded[i] = o;
