@@ -16,7 +16,7 @@ public class Host
     public const string Help = "commands: frames N [ms] | press KEY[+KEY] | hold KEY | release KEY | aim YAW PITCH | pos X Y Z | vel X Y Z"
         + " | grab NAME | drop | spawngun | place NAME X Y Z | push NAME X Y Z | collider NAME SIZE | shop | currency N | buy NAME"
         + " | level | noise X Y Z [RADIUS] | enemies | flashlight on|off | room N | remote fire A|B X Y Z YAW | remote clear"
-        + " | talker X Y Z | show TEXT";
+        + " | talker X Y Z | show TEXT | gui";
 
     readonly Level _level;
     RemotePeer _peer;
@@ -112,6 +112,8 @@ public class Host
                 _talker.transform.position = V(w, 1);
                 break;
             case "show": ShowObjects(w[1]); break;
+            // What the last frame's OnGUI drew (the crosshair in portal mode).
+            case "gui": Say($"gui: {GUI.Drawn.Count} draw(s)" + string.Concat(GUI.Drawn.Select(d => $" | {d.rect} {d.color}"))); break;
             default: Say(Help); break;
         }
     }

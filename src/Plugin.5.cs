@@ -643,7 +643,8 @@ namespace PortalRenderSpike
 
         /// <summary>
         /// The box around the item's enabled solid colliders in its own frame: each collider's
-        /// world bounds corners are taken into the item's local space. False when it has none.
+        /// corners (a box collider's own box, else its world bounds) are taken into the item's
+        /// local space. False when it has none.
         /// </summary>
         private static bool TryGetItemLocalExtents(PhysGrabObject obj, out Vector3 halfExtents, out Vector3 centre)
         {
@@ -656,11 +657,15 @@ namespace PortalRenderSpike
             foreach (Collider c in obj.GetComponentsInChildren<Collider>())
             {
                 if (c == null || !c.enabled || c.isTrigger) { continue; }
-                Bounds b = c.bounds;
+                // A box collider's own box, in its own frame: world bounds would be axis-aligned,
+                // so a turned item would measure larger than it is.
+                BoxCollider box = c as BoxCollider;
+                Bounds b = box != null ? new Bounds(box.center, box.size) : c.bounds;
                 for (int i = 0; i < 8; i++)
                 {
                     // Bits 0, 1 and 2 of i pick the low or high side on x, y and z.
                     Vector3 corner = new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
+                    if (box != null) { corner = box.transform.TransformPoint(corner); }
                     Vector3 local = obj.transform.InverseTransformPoint(corner);
                     min = any ? Vector3.Min(min, local) : local;
                     max = any ? Vector3.Max(max, local) : local;

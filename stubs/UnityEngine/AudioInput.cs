@@ -103,7 +103,8 @@ public static class Input
     public static Vector3 mousePosition { get; set; }
 
     // Stand-in only: held and down during the next RunFrame only, released (up) the frame after.
-    public static void Press(KeyCode key) { s_NextDown.Add(key); s_PressOnly.Add(key); }
+    // A press right after a press (no frame between) drops the pending release, so the key is held again.
+    public static void Press(KeyCode key) { s_NextUp.Remove(key); s_NextDown.Add(key); s_PressOnly.Add(key); }
     // Stand-in only: down on the next frame and held until Release.
     public static void Hold(KeyCode key) { if (!s_Held.Contains(key)) s_NextDown.Add(key); s_PressOnly.Remove(key); }
     // Stand-in only: up on the next frame.
