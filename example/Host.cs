@@ -16,7 +16,7 @@ public class Host
     public const string Help = "commands: frames N [ms] | press KEY[+KEY] | hold KEY | release KEY | aim YAW PITCH | pos X Y Z | vel X Y Z"
         + " | grab NAME | drop | spawngun | place NAME X Y Z | push NAME X Y Z | collider NAME SIZE | shop | currency N | buy NAME"
         + " | level | noise X Y Z [RADIUS] | enemies | flashlight on|off | room N | remote fire A|B X Y Z YAW | remote clear"
-        + " | talker X Y Z | show TEXT | gui";
+        + " | talker X Y Z | show TEXT | gui | destroy NAME";
 
     readonly Level _level;
     RemotePeer _peer;
@@ -114,6 +114,7 @@ public class Host
             case "show": ShowObjects(w[1]); break;
             // What the last frame's OnGUI drew (the crosshair in portal mode).
             case "gui": Say($"gui: {GUI.Drawn.Count} draw(s)" + string.Concat(GUI.Drawn.Select(d => $" | {d.rect} {d.color}"))); break;
+            case "destroy": Object.Destroy(GameObject.Find(string.Join(" ", w.Skip(1))) ?? throw new ArgumentException("no such object")); break;
             default: Say(Help); break;
         }
     }

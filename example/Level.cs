@@ -39,12 +39,12 @@ public class Level
         Box("Breakable Wall", new Vector3(-9.8f, 1.5f, -5f), new Vector3(0.2f, 3f, 2f)).AddComponent<BreakableWall>();
 
         var managers = new GameObject("Game Managers");
-        managers.AddComponent<LevelGenerator>();
         managers.AddComponent<RunManager>();
         managers.AddComponent<StatsManager>();
         managers.AddComponent<ShopManager>().totalCurrency = 5;
         managers.AddComponent<EnemyDirector>();
         managers.AddComponent<Aim>();
+        new GameObject("Level Generator").AddComponent<LevelGenerator>();
         new GameObject("Truck Safety Spawn").AddComponent<TruckSafetySpawnPoint>().transform.position = new Vector3(0f, 0.5f, -8f);
         AddShopItem("Item Health Pack Small", "Small Health Pack", 1000f, 2000f, 5);
         AddShopItem("Item Grenade Explosive", "Explosive Grenade", 3000f, 4000f, 3);

@@ -2,7 +2,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using ExitGames.Client.Photon;
 using Photon.Realtime;
 using PortalRenderSpike;
 using REPOLib.Modules;
@@ -14,8 +13,6 @@ namespace Tests;
 
 public abstract class GameWorld : World
 {
-    protected GameWorld(string config = "[Debug]\nDevKeys = true\n") : base(config) { }
-
     // A on the north wall at (0, 1.6, 9.95) facing -z, B on the south wall at (0, 1.6, -9.95) facing +z.
     protected void Pair() => Do("aim 0 0", "press G", "aim 180 0", "press H", "aim 0 0");
 
@@ -366,6 +363,7 @@ public class GameViewmodelTests : GameWorld
     {
         Assert.Contains("loaded portalgunvisuals bundle", Log);
         Assert.Contains("viewmodel ready: layer=8 parentCam='Main Camera'", Log);
+        // Let the 0.4 s check re-skin it first: re-skinned after E, the new model shows under the view model.
         Do("spawngun", "frames 30", "grab Gun", "frames 2", "press E", "frames 1");
         Transform vm = Obj("PortalGunViewmodel(rt)");
         PhysGrabObject gun = PortalGunItem.Active.Single().GetComponent<PhysGrabObject>();

@@ -608,6 +608,8 @@ public static class EngineLoop
 
     public static void RunFrame(float deltaTime = 1f / 60f)
     {
+        // Destroys asked for between frames (by the host) take effect before this frame's scripts run.
+        Scene.RunDestroys();
         Input.BeginFrame();
         Time.Advance(deltaTime);
         s_Accumulator += deltaTime;
