@@ -20,22 +20,17 @@ namespace Photon.Pun
         // The local client's receive hook (REPOLib's NetworkedEvent listens here).
         public static event Action<EventData> EventReceived;
 
-        // Host side: SetRoom(n >= 1) joins a room of n players (1 = alone); SetRoom(0) or LeaveRoom() goes offline.
+        // Host side: SetRoom(n >= 1) joins a room of n players (1 = alone); SetRoom(0) goes offline.
         public static void SetRoom(int playerCount) { CurrentRoom = playerCount >= 1 ? new Room { PlayerCount = playerCount } : null; }
-        public static void LeaveRoom() { CurrentRoom = null; }
         public static void AddPeer(RemotePeer peer) { _peers.Add(peer); }
         public static void Reset() { CurrentRoom = null; _peers.Clear(); EventReceived = null; }
 
-        // Sends content through the wire form to the receivers named: Others = the peers, All = peers and
-        // this client, MasterClient = this client. False when not in a room.
+        // Sends content through the wire form to the others (the peers). False when not in a room.
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (!InRoom) return false;
             byte[] wire = Protocol.Serialize(eventContent);
-            var to = raiseEventOptions?.Receivers ?? ReceiverGroup.Others;
-            if (to != ReceiverGroup.MasterClient)
-                foreach (var p in _peers.ToArray()) p.Deliver(Wrap(eventCode, wire, LocalActorNumber));
-            if (to != ReceiverGroup.Others) Receive(eventCode, wire, LocalActorNumber);
+            foreach (var p in _peers.ToArray()) p.Deliver(Wrap(eventCode, wire, LocalActorNumber));
             return true;
         }
 
@@ -61,9 +56,7 @@ namespace Photon.Pun
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
-
-    public class RaiseEventOptions { public ReceiverGroup Receivers; }
+    public class RaiseEventOptions { }
 
     public class Room { public int PlayerCount; }
 
@@ -98,8 +91,6 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable;
     }
 }

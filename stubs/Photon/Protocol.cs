@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace ExitGames.Client.Photon
 {
-    // Types: null '*', bool 'o', byte 'b', int 'i', float 'f', string 's', Vector3 'V', Quaternion 'Q', object[] 'z'.
+    // The types sent: byte 'b', int 'i', string 's', Vector3 'V', Quaternion 'Q', object[] 'z'.
     public static class Protocol
     {
         public static byte[] Serialize(object obj)
@@ -30,16 +30,13 @@ namespace ExitGames.Client.Photon
         {
             switch (o)
             {
-                case null: w.Write((byte)'*'); break;
-                case bool b: w.Write((byte)'o'); w.Write(b); break;
                 case byte b: w.Write((byte)'b'); w.Write(b); break;
                 case int i: w.Write((byte)'i'); w.Write(i); break;
-                case float f: w.Write((byte)'f'); w.Write(f); break;
                 case string s: w.Write((byte)'s'); w.Write(s); break;
                 case Vector3 v: w.Write((byte)'V'); w.Write(v.x); w.Write(v.y); w.Write(v.z); break;
                 case Quaternion q: w.Write((byte)'Q'); w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); break;
                 case object[] a: w.Write((byte)'z'); w.Write(a.Length); foreach (var e in a) Write(w, e); break;
-                default: throw new ArgumentException("Protocol: cannot serialize type " + o.GetType().FullName);
+                default: throw new ArgumentException("Protocol: cannot serialize type " + o?.GetType().FullName);
             }
         }
 
@@ -48,11 +45,8 @@ namespace ExitGames.Client.Photon
             char t = (char)r.ReadByte();
             switch (t)
             {
-                case '*': return null;
-                case 'o': return r.ReadBoolean();
                 case 'b': return r.ReadByte();
                 case 'i': return r.ReadInt32();
-                case 'f': return r.ReadSingle();
                 case 's': return r.ReadString();
                 case 'V': return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 case 'Q': return new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());

@@ -47,7 +47,7 @@ namespace REPOLib.Modules
 
     public static class NetworkingEvents
     {
-        public static readonly RaiseEventOptions RaiseOthers = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
+        public static readonly RaiseEventOptions RaiseOthers = new RaiseEventOptions();
     }
 
     // Items that installed content bundles registered.

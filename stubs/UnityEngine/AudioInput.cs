@@ -4,89 +4,43 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
+// A clip's shape only: no sample is ever read back.
 public sealed class AudioClip : Object
 {
-    float[] m_Data = new float[0];
-    public int samples { get; private set; }
-    public int channels { get; private set; }
-    public int frequency { get; private set; }
+    int samples, channels, frequency;
+    float[] data;
     public float length => frequency > 0 ? samples / (float)frequency : 0f;
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
     {
         if (lengthSamples < 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: bad length, channels or frequency");
-        return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[lengthSamples * channels] };
+        return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
     }
-    // Interleaved samples; offsetSamples counts sample frames.
-    public bool SetData(float[] data, int offsetSamples)
-    {
-        int start = offsetSamples * channels;
-        if (data == null || start < 0 || start > m_Data.Length) return false;
-        Array.Copy(data, 0, m_Data, start, Math.Min(data.Length, m_Data.Length - start));
-        return true;
-    }
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        int start = offsetSamples * channels;
-        if (data == null || start < 0 || start > m_Data.Length) return false;
-        Array.Copy(m_Data, start, data, 0, Math.Min(data.Length, m_Data.Length - start));
-        return true;
-    }
-    internal override Object CloneAsset() { var c = (AudioClip)base.CloneAsset(); c.m_Data = (float[])m_Data.Clone(); return c; }
+    // Interleaved samples from offsetSamples on; what does not fit the clip is cut off.
+    public void SetData(float[] values, int offsetSamples) =>
+        Array.Copy(values, 0, data, offsetSamples * channels, Math.Max(0, Math.Min(values.Length, data.Length - offsetSamples * channels)));
 }
 
 public class AudioSource : Behaviour
 {
-    double m_Start;
-    bool m_Playing;
     public AudioClip clip { get; set; }
     public float volume { get; set; } = 1f;
-    public float pitch { get; set; } = 1f;
-    public float spatialBlend { get; set; }
-    public float minDistance { get; set; } = 1f;
-    public float maxDistance { get; set; } = 500f;
-    public bool loop { get; set; }
-    public bool mute { get; set; }
-    public bool playOnAwake { get; set; } = true;
-    float Elapsed => (float)((Time.timeAsDouble - m_Start) * Math.Abs(pitch));
-    // Playing until the clip's length has passed in engine time (or forever when looping), while active and enabled.
-    public bool isPlaying => m_Playing && isActiveAndEnabled && clip != null && (loop || Elapsed < clip.length);
-    public float time => clip == null || clip.length <= 0f ? 0f : loop ? Elapsed % clip.length : Math.Min(Elapsed, clip.length);
-    public void Play() { m_Playing = clip != null; m_Start = Time.timeAsDouble; }
-    public void Stop() => m_Playing = false;
+    public void Play() { }
+    // A one-shot source at the point, destroyed once the clip's length has passed.
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
     {
         var go = new GameObject("One shot audio");
         go.transform.position = position;
         var src = go.AddComponent<AudioSource>();
-        src.clip = clip; src.spatialBlend = 1f; src.volume = volume;
-        src.Play();
-        Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
+        src.clip = clip; src.volume = volume;
+        Destroy(go, clip.length);
     }
-}
-
-public class AudioListener : Behaviour
-{
-    public static float volume { get; set; } = 1f;
-    public static bool pause { get; set; }
 }
 
 public enum KeyCode
 {
-    None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-    Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41,
-    Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-    Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
-    LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
-    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-    LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
-    Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-    KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
-    UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
-    F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-    Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306,
-    RightAlt = 307, LeftAlt = 308, RightCommand = 309, LeftCommand = 310,
-    Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+    Semicolon = 59, Backslash = 92, RightBracket = 93, B = 98, E = 101, G = 103, H = 104, J = 106, N = 110, Y = 121,
+    F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, RightShift = 303, LeftShift = 304,
+    Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327
 }
 
 // Key and mouse states for the current frame; the host sets them between frames.
@@ -100,7 +54,6 @@ public static class Input
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static Vector3 mousePosition { get; set; }
 
     // Stand-in only: held and down during the next RunFrame only, released (up) the frame after.
     // A press right after a press (no frame between) drops the pending release, so the key is held again.
@@ -126,6 +79,5 @@ public static class Input
     internal static void ResetState()
     {
         foreach (var s in new[] { s_Held, s_Down, s_Up, s_NextDown, s_NextUp, s_PressOnly }) s.Clear();
-        mousePosition = Vector3.zero;
     }
 }

@@ -7,11 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-public enum Space { World, Self }
-
-[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+public enum PrimitiveType { Cube = 3, Plane = 4, Quad = 5 }
 
 public class Object
 {
@@ -40,7 +36,6 @@ public class Object
         return Compare(this, other as Object);
     }
     public override int GetHashCode() => m_InstanceID;
-    public override string ToString() => $"{name} ({GetType().FullName})";
 
     // A copy of a non-scene object (material, mesh, texture, scriptable object...).
     internal virtual Object CloneAsset() => (Object)MemberwiseClone();
@@ -52,20 +47,15 @@ public class Object
         if (obj is Transform) { Debug.LogError("Destroying the transform component is not allowed."); return; }
         Scene.destroyQueue.Add((obj, Time.timeAsDouble + Math.Max(0f, t)));
     }
-    public static void DestroyImmediate(Object obj) => Scene.DestroyNow(obj);
-    public static void DontDestroyOnLoad(Object target) { }
 
     public static T Instantiate<T>(T original) where T : Object => (T)Scene.Clone(original, null, false, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Scene.Clone(original, parent, false, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Scene.Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Scene.Clone(original, null, false, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Scene.Clone(original, parent, false, (position, rotation));
 
     public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
     public static Object FindObjectOfType(Type type) => Scene.Find(type, false).FirstOrDefault();
     public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
     public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Scene.Find(typeof(T), includeInactive).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfType(Type type) => Scene.Find(type, false).ToArray();
 }
 
 public class ScriptableObject : Object
@@ -84,17 +74,13 @@ public class Component : Object
     internal GameObject m_GameObject;
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject?.transform;
-    public override string name { get => m_GameObject?.name; set { if (m_GameObject != null) m_GameObject.name = value; } }
-    public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
+    public override string name => m_GameObject?.name;
     public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -105,7 +91,6 @@ public class Behaviour : Component
         get => m_Enabled;
         set { if (m_Enabled == value) return; m_Enabled = value; if (this is MonoBehaviour mb && m_GameObject != null) Scene.SyncBehaviour(mb); }
     }
-    public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -125,67 +110,42 @@ public class MonoBehaviour : Behaviour
         return co;
     }
     public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in Scene.coroutines.ToArray()) if (c.owner == this && c.root == routine) c.Stop(); }
-    public void StopAllCoroutines() { foreach (var c in Scene.coroutines.ToArray()) if (c.owner == this) c.Stop(); }
 }
 
 public class YieldInstruction { }
 public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
 public sealed class WaitForFixedUpdate : YieldInstruction { }
-public sealed class WaitForEndOfFrame : YieldInstruction { }
 
+// Runs a routine that yields null (a frame), WaitForSeconds or WaitForFixedUpdate.
 public sealed class Coroutine : YieldInstruction
 {
-    internal enum Wait { None, Frame, Seconds, Fixed, EndOfFrame, Routine }
+    internal enum Wait { None, Frame, Seconds, Fixed }
     internal readonly MonoBehaviour owner;
-    internal readonly IEnumerator root;
-    readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+    readonly IEnumerator routine;
     internal Wait wait;
     internal int waitFrame, ticket;
     internal double due;
     internal bool done;
-    readonly List<Coroutine> waiters = new List<Coroutine>();
-    internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; root = routine; stack.Push(routine); }
+    internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
 
     internal void Stop() { if (done) return; done = true; Scene.coroutines.Remove(this); }
-    void Finish()
-    {
-        Stop();
-        foreach (var w in waiters.ToArray()) if (!w.done && w.wait == Wait.Routine) w.Step();
-        waiters.Clear();
-    }
     // Runs the routine up to its next yield.
     internal void Step()
     {
         if (!owner || !Scene.Live(owner.m_GameObject)) { Stop(); return; }
         ticket++;
         wait = Wait.None;
-        while (!done)
+        bool more;
+        try { more = routine.MoveNext(); }
+        catch (Exception e) { Debug.LogException(e); Stop(); return; }
+        if (done) return;
+        if (!more) { Stop(); return; }
+        waitFrame = Time.frameCount;
+        switch (routine.Current)
         {
-            var top = stack.Peek();
-            bool more;
-            try { more = top.MoveNext(); }
-            catch (Exception e) { Debug.LogException(e); Finish(); return; }
-            if (done) return;
-            if (!more)
-            {
-                stack.Pop();
-                if (stack.Count == 0) { Finish(); return; }
-                continue;
-            }
-            object y = top.Current;
-            waitFrame = Time.frameCount;
-            switch (y)
-            {
-                case WaitForSeconds ws: wait = Wait.Seconds; due = Time.timeAsDouble + ws.m_Seconds; return;
-                case WaitForFixedUpdate _: wait = Wait.Fixed; return;
-                case WaitForEndOfFrame _: wait = Wait.EndOfFrame; return;
-                case Coroutine c:
-                    if (c.done) continue;
-                    wait = Wait.Routine; c.waiters.Add(this); return;
-                case IEnumerator e: stack.Push(e); continue;
-                default: wait = Wait.Frame; return;
-            }
+            case WaitForSeconds ws: wait = Wait.Seconds; due = Time.timeAsDouble + ws.m_Seconds; return;
+            case WaitForFixedUpdate _: wait = Wait.Fixed; return;
+            default: wait = Wait.Frame; return;
         }
     }
     // Resumes every coroutine waiting as `pick` says, each at most once.
@@ -207,9 +167,7 @@ public class GameObject : Object
     public Transform transform { get; }
     public string tag { get; set; } = "Untagged";
     public int layer { get => m_Layer; set => m_Layer = value < 0 || value > 31 ? throw new ArgumentException("A game object can only be in one layer. The layer needs to be in the range [0...31]") : value; }
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, false) { }
-    public GameObject(string name, params Type[] components) : this(name, false) { foreach (var t in components) AddComponent(t); }
     GameObject(string name, bool asset)
     {
         this.name = name ?? "";
@@ -221,8 +179,6 @@ public class GameObject : Object
     }
     // Stand-in only: a prefab asset outside the scene (no messages, never found by Find*).
     public static GameObject CreateAsset(string name) => new GameObject(name, true);
-
-    public GameObject gameObject => this;
     public bool activeSelf => m_ActiveSelf;
     public bool activeInHierarchy
     {
@@ -247,8 +203,6 @@ public class GameObject : Object
     }
 
     public T GetComponent<T>() { foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
-    public Component GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c; return null; }
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
     IEnumerable<GameObject> Subtree(bool includeInactive)
     {
@@ -269,7 +223,6 @@ public class GameObject : Object
     }
 
     public static GameObject Find(string name) => Scene.objects.FirstOrDefault(g => g.name == name && Scene.Live(g));
-    public static GameObject FindWithTag(string tag) => Scene.objects.FirstOrDefault(g => g.tag == tag && Scene.Live(g));
 
     // Cube: unit box, MeshRenderer + BoxCollider. Quad: unit quad in XY with a flat BoxCollider standing in for its
     // MeshCollider. Plane: 10x10 in XZ, flat BoxCollider.
@@ -302,7 +255,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => m_Parent is null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
@@ -313,7 +265,6 @@ public class Transform : Component, IEnumerable
         get => m_Parent is null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
         set => m_LocalRotation = (m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value).normalized;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale
     {
         get
@@ -323,9 +274,9 @@ public class Transform : Component, IEnumerable
             return new Vector3(Vector3.Dot(r * Vector3.right, m.GetColumn(0)), Vector3.Dot(r * Vector3.up, m.GetColumn(1)), Vector3.Dot(r * Vector3.forward, m.GetColumn(2)));
         }
     }
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 up => rotation * Vector3.up;
+    public Vector3 right => rotation * Vector3.right;
     public Matrix4x4 localToWorldMatrix
     {
         get { var m = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale); return m_Parent is null ? m : m_Parent.localToWorldMatrix * m; }
@@ -334,38 +285,14 @@ public class Transform : Component, IEnumerable
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-    public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-    public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-    {
-        Quaternion q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) localRotation = m_LocalRotation * q; else rotation = q * rotation;
-    }
-    public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) { Vector3 d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
-    public void LookAt(Transform target) => LookAt(target.position);
+    // About the local axes (Unity's default, Space.Self).
+    public void Rotate(float x, float y, float z) => localRotation = m_LocalRotation * Quaternion.Euler(x, y, z);
 
-    public Transform parent { get => m_Parent; set => SetParent(value, true); }
+    public Transform parent => m_Parent;
     public Transform root { get { var t = this; while (t.m_Parent is not null) t = t.m_Parent; return t; } }
-    public int childCount => m_Children.Count;
-    public Transform GetChild(int index) => m_Children[index];
     public bool IsChildOf(Transform parent) { for (var t = this; t is not null; t = t.m_Parent) if (ReferenceEquals(t, parent)) return true; return false; }
-    public Transform Find(string n)
-    {
-        Transform t = this;
-        foreach (var part in n.Split('/'))
-        {
-            t = t.m_Children.FirstOrDefault(c => c.name == part);
-            if (t == null) return null;
-        }
-        return t;
-    }
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (ReferenceEquals(p, m_Parent)) return;
@@ -613,7 +540,7 @@ public static class EngineLoop
         Input.BeginFrame();
         Time.Advance(deltaTime);
         s_Accumulator += deltaTime;
-        while (s_Accumulator + 1e-9 >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
+        while (s_Accumulator + 1e-9 >= Time.fixedDeltaTime)
         {
             s_Accumulator -= Time.fixedDeltaTime;
             Time.BeginFixed();
@@ -637,7 +564,6 @@ public static class EngineLoop
         if (main != null) Camera.RenderCallbacks(main);
         GUI.Drawn.Clear();
         Call(Running(), "OnGUI");
-        Coroutine.Resume(c => c.wait == Coroutine.Wait.EndOfFrame);
         Scene.RunDestroys();
         Input.EndFrame();
     }
@@ -653,54 +579,47 @@ public static class EngineLoop
         RenderSettings.ResetState();
         GUI.Drawn.Clear(); GUI.color = Color.white;
         LayerMask.ResetNames();
-        Screen.SetResolution(1920, 1080, true);
-        Camera.onPreCull = null; Camera.onPreRender = null; Camera.onPostRender = null;
+        Camera.onPreCull = null;
         RenderTexture.active = null;
     }
 }
 
 public static class Time
 {
-    static double s_Time, s_Unscaled, s_Fixed;
-    static float s_Delta, s_UnscaledDelta;
+    static double s_Time, s_Fixed;
+    static float s_Delta;
     static bool s_InFixed;
     public static float time => (float)timeAsDouble;
     public static double timeAsDouble => s_InFixed ? s_Fixed : s_Time;
     public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
-    public static float unscaledTime => (float)s_Unscaled;
-    public static float unscaledDeltaTime => s_UnscaledDelta;
-    public static float realtimeSinceStartup => (float)s_Unscaled;
-    public static float fixedTime => (float)s_Fixed;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float timeScale { get; set; } = 1f;
+    // The time scale is always 1.
+    public static float unscaledTime => (float)s_Time;
+    public static float unscaledDeltaTime => s_Delta;
+    public static float fixedDeltaTime => 0.02f;
     public static int frameCount { get; private set; }
     internal static void Advance(float dt)
     {
-        s_Delta = dt * timeScale; s_Time += s_Delta;
-        s_UnscaledDelta = dt; s_Unscaled += dt;
+        s_Delta = dt; s_Time += dt;
         frameCount++;
     }
     internal static void BeginFixed() { s_Fixed += fixedDeltaTime; s_InFixed = true; }
     internal static void EndFixed() => s_InFixed = false;
     internal static void ResetState()
     {
-        s_Time = s_Unscaled = s_Fixed = 0; s_Delta = s_UnscaledDelta = 0f; s_InFixed = false;
-        fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0;
+        s_Time = s_Fixed = 0; s_Delta = 0f; s_InFixed = false; frameCount = 0;
     }
 }
 
 public static class Screen
 {
-    public static int width { get; private set; } = 1920;
-    public static int height { get; private set; } = 1080;
-    public static bool fullScreen { get; set; } = true;
-    public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
+    public static int width => 1920;
+    public static int height => 1080;
 }
 
 public struct LayerMask
 {
     int m_Mask;
-    public int value { get => m_Mask; set => m_Mask = value; }
+    public int value => m_Mask;
     public static implicit operator int(LayerMask m) => m.m_Mask;
     public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
     static readonly string[] s_Names = new string[32];
@@ -726,10 +645,7 @@ public static class Debug
 {
     static string Str(object m) => m == null ? "Null" : m.ToString();
     public static void Log(object message) => Console.Out.WriteLine(Str(message));
-    public static void Log(object message, Object context) => Log(message);
     public static void LogWarning(object message) => Console.Out.WriteLine("[Warning] " + Str(message));
-    public static void LogWarning(object message, Object context) => LogWarning(message);
     public static void LogError(object message) => Console.Out.WriteLine("[Error] " + Str(message));
-    public static void LogError(object message, Object context) => LogError(message);
     public static void LogException(Exception exception) => Console.Out.WriteLine("[Exception] " + exception);
 }

@@ -5,19 +5,17 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-public enum PhysicMaterialCombine { Average, Multiply, Minimum, Maximum }
+public enum ForceMode { Impulse = 1 }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
+public enum PhysicMaterialCombine { Minimum = 2 }
 
 public class PhysicMaterial : Object
 {
-    public PhysicMaterial() { }
     public PhysicMaterial(string name) { this.name = name; }
-    public float dynamicFriction { get; set; } = 0.6f;
-    public float staticFriction { get; set; } = 0.6f;
+    public float dynamicFriction { get; set; }
+    public float staticFriction { get; set; }
     public float bounciness { get; set; }
     public PhysicMaterialCombine frictionCombine { get; set; }
-    public PhysicMaterialCombine bounceCombine { get; set; }
 }
 
 public struct RaycastHit
@@ -27,25 +25,16 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider => m_Collider;
-    public Transform transform => m_Collider?.transform;
-    public Rigidbody rigidbody => m_Collider?.attachedRigidbody;
 }
 
 public class Collider : Component
 {
-    PhysicMaterial m_Material;
-    public bool enabled { get; set; } = true;
+    public bool enabled { get; } = true;
     public bool isTrigger { get; set; }
     // The Rigidbody on this object or a parent.
     public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-    public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
-    public PhysicMaterial material
-    {
-        get { if (m_Material is null) m_Material = new PhysicMaterial("Default (Instance)"); return m_Material; }
-        set => m_Material = value;
-    }
+    public PhysicMaterial material { get; set; }
     public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-    public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
     internal virtual bool Intersect(Vector3 origin, Vector3 dir, out float t, out Vector3 normal) { t = 0f; normal = default; return false; }
 }
 
@@ -55,13 +44,6 @@ public class BoxCollider : Collider
     public Vector3 size { get; set; } = Vector3.one;
     // World AABB of the oriented box (lossy scale applied).
     public override Bounds bounds => Renderer.WorldAABB(transform.localToWorldMatrix, new Bounds(center, size));
-    public override Vector3 ClosestPoint(Vector3 position)
-    {
-        Matrix4x4 m = transform.localToWorldMatrix;
-        Vector3 p = m.inverse.MultiplyPoint3x4(position), h = size * 0.5f, c = center;
-        p = new Vector3(Mathf.Clamp(p.x, c.x - h.x, c.x + h.x), Mathf.Clamp(p.y, c.y - h.y, c.y + h.y), Mathf.Clamp(p.z, c.z - h.z, c.z + h.z));
-        return m.MultiplyPoint3x4(p);
-    }
     // Slab test in the box's local frame; a ray starting inside the box does not hit it (as PhysX).
     internal override bool Intersect(Vector3 origin, Vector3 dir, out float t, out Vector3 normal)
     {
@@ -97,45 +79,23 @@ public class BoxCollider : Collider
 public class Rigidbody : Component
 {
     Vector3 m_Velocity, m_AngularVelocity;
-    Vector3? m_MovePosition;
-    Quaternion? m_MoveRotation;
-    bool m_Sleeping;
-    public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
+    public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
     // Radians per second, as Unity.
-    public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; m_Sleeping = false; } }
+    public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     public bool isKinematic { get; set; }
-    public bool useGravity { get; set; } = true;
-    public float mass { get; set; } = 1f;
-    public float drag { get; set; }
-    public float angularDrag { get; set; } = 0.05f;
+    public bool useGravity { get; set; }
     public float maxDepenetrationVelocity { get; set; } = 10f;
-    public Vector3 centerOfMass { get; set; }
-    public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-    public void MovePosition(Vector3 position) => m_MovePosition = position;
-    public void MoveRotation(Quaternion rot) => m_MoveRotation = rot;
-    public void Sleep() { m_Velocity = m_AngularVelocity = Vector3.zero; m_Sleeping = true; }
-    public void WakeUp() => m_Sleeping = false;
-    public bool IsSleeping() => m_Sleeping;
-    public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+    // An impulse on a body of mass 1.
+    public void AddForce(Vector3 force, ForceMode mode)
     {
-        if (isKinematic) return;
-        switch (mode)
-        {
-            case ForceMode.Force: velocity += force / mass * Time.fixedDeltaTime; break;
-            case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-            case ForceMode.Impulse: velocity += force / mass; break;
-            default: velocity += force; break;
-        }
+        if (!isKinematic) velocity += force;
     }
-    // One physics step: pending Move* first, then velocity and angular velocity (no gravity, no collision response).
+    // One physics step: velocity and angular velocity (no gravity, no collision response).
     internal void Step(float dt)
     {
-        if (m_MovePosition is Vector3 p) { position = p; m_MovePosition = null; }
-        if (m_MoveRotation is Quaternion q) { rotation = q; m_MoveRotation = null; }
-        if (isKinematic || m_Sleeping) return;
+        if (isKinematic) return;
         if (m_Velocity != Vector3.zero) position += m_Velocity * dt;
         float w = m_AngularVelocity.magnitude;
         if (w > 0f) rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, m_AngularVelocity / w) * rotation;
@@ -144,9 +104,7 @@ public class Rigidbody : Component
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-    public static bool queriesHitTriggers { get; set; } = true;
-    public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+    public const int DefaultRaycastLayers = -5;
     static readonly HashSet<(int, int)> s_Ignored = new HashSet<(int, int)>();
     static (int, int) Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
     public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -158,18 +116,13 @@ public static class Physics
     // Transforms are read directly, so there is nothing to sync.
     public static void SyncTransforms() { }
 
-    static IEnumerable<Collider> Queryable(int layerMask, QueryTriggerInteraction q)
-    {
-        bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-        return Scene.components.OfType<Collider>().Where(c => !c.m_Destroyed && c.enabled && (triggers || !c.isTrigger)
-            && (layerMask & (1 << c.gameObject.layer)) != 0 && Scene.Live(c.gameObject)).ToList();
-    }
+    // Triggers are hit unless the query ignores them (UseGlobal hits them, as Unity's default does).
     static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
     {
         var hits = new List<RaycastHit>();
         Vector3 d = direction.normalized;
         if (d == Vector3.zero || maxDistance < 0f) return hits;
-        foreach (var c in Queryable(layerMask, q))
+        foreach (var c in Scene.components.OfType<Collider>().Where(c => !c.m_Destroyed && !(c.isTrigger && q == QueryTriggerInteraction.Ignore) && (layerMask & (1 << c.gameObject.layer)) != 0 && Scene.Live(c.gameObject)).ToList())
             if (c.Intersect(origin, d, out float t, out Vector3 n) && t <= maxDistance)
                 hits.Add(new RaycastHit { m_Collider = c, point = origin + d * t, normal = n, distance = t });
         return hits;
@@ -186,15 +139,9 @@ public static class Physics
         => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Nearest(Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-    public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
     // Every hit along the ray, in no particular order.
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -205,9 +152,5 @@ public static class Physics
         foreach (var rb in Scene.components.OfType<Rigidbody>().ToList())
             if (!rb.m_Destroyed && Scene.Live(rb.gameObject)) rb.Step(dt);
     }
-    internal static void ResetState()
-    {
-        s_Ignored.Clear();
-        queriesHitTriggers = true; gravity = new Vector3(0f, -9.81f, 0f);
-    }
+    internal static void ResetState() => s_Ignored.Clear();
 }

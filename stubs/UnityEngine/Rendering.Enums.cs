@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.Rendering): the rendering enums. Not the real engine.
 namespace UnityEngine.Rendering;
 
-public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+public enum AmbientMode { Skybox = 0, Flat = 3 }
+public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
