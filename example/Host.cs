@@ -130,6 +130,9 @@ public class Host
             var src = t.GetComponent<AudioSource>();
             if (cam != null) extra += $" cullingMask=0x{cam.cullingMask:X8} far={cam.farClipPlane:F1}";
             if (light != null) extra += $" light={light.type} enabled={light.enabled}";
+            var col = t.GetComponent<Collider>();
+            var ignored = col == null ? Enumerable.Empty<string>() : Object.FindObjectsOfType<Collider>().Where(o => Physics.GetIgnoreCollision(col, o)).Select(o => o.name).Distinct();
+            if (ignored.Any()) extra += " ignores=" + string.Join(",", ignored);
             if (src != null) extra += $" clip={(src.clip != null ? src.clip.name : "none")} volume={src.volume:F2}";
             foreach (var c in t.GetComponents<Component>().Where(c => c.GetType().Name == "PortalVoiceGain"))
                 extra += $" gain={c.GetType().GetProperty("Gain", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(c):F2}";
