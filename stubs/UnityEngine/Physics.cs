@@ -30,7 +30,7 @@ public struct RaycastHit
 public class Collider : Component
 {
     public bool enabled { get; } = true;
-    public bool isTrigger { get; set; }
+    public bool isTrigger { get; }
     // The Rigidbody on this object or a parent.
     public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     public PhysicMaterial material { get; set; }
@@ -116,13 +116,13 @@ public static class Physics
     // Transforms are read directly, so there is nothing to sync.
     public static void SyncTransforms() { }
 
-    // Triggers are hit unless the query ignores them (UseGlobal hits them, as Unity's default does).
+    // No collider here is a trigger, so the trigger option changes nothing.
     static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
     {
         var hits = new List<RaycastHit>();
         Vector3 d = direction.normalized;
         if (d == Vector3.zero || maxDistance < 0f) return hits;
-        foreach (var c in Scene.components.OfType<Collider>().Where(c => !c.m_Destroyed && !(c.isTrigger && q == QueryTriggerInteraction.Ignore) && (layerMask & (1 << c.gameObject.layer)) != 0 && Scene.Live(c.gameObject)).ToList())
+        foreach (var c in Scene.components.OfType<Collider>().Where(c => !c.m_Destroyed && (layerMask & (1 << c.gameObject.layer)) != 0 && Scene.Live(c.gameObject)).ToList())
             if (c.Intersect(origin, d, out float t, out Vector3 n) && t <= maxDistance)
                 hits.Add(new RaycastHit { m_Collider = c, point = origin + d * t, normal = n, distance = t });
         return hits;
