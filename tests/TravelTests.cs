@@ -191,7 +191,7 @@ public class TravelItemTests : TravelWorld
         Assert.True(Crosses(new Vector3(1.4f, 0.3f, 0.3f), Quaternion.Euler(0f, 0f, 90f)));
         V.transform.localScale = new Vector3(0.4f, 0.6f, 0.4f);
         Do("press RightBracket", "press F5", "frames 60");
-        Assert.Contains("smallItemFits=True(want T) bigItemRejectedFromSwap=True(want T)", Log);
+        Assert.Contains("smallItemFits=True(want T) bigItemRejectedFromSwap=True(want T) => aperture-build OK", Log);
         Assert.Contains("enemy registered=True(want T) after-shove distToB=0.4m teleported=True(want T)", Log);
         Pair(); // F5 cleared it; back on the legacy path
         Do("press RightBracket", "collider Valuable 3");
