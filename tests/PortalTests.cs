@@ -97,6 +97,9 @@ public class PortalFireTests : PortalWorld
         Assert.Contains("FIZZLE: only non-placeable geometry ('Valuable Vase'", Log);
         Assert.Single(Played("fizzle"));
         Assert.Same(placed, A);
+        Fire("Mouse0", 0f, 60f);
+        Assert.Contains("Portal A FIZZLE: 'Floor' faces up (normal.y=1.00 > 0.35)", Log);
+        Assert.Same(placed, A);
         // Looking steeply up, the held gun is pulled onto the ray: it neither takes nor blocks the shot.
         Do("aim 0 -60", "frames 30");
         Assert.Contains(Physics.RaycastAll(Level.Camera.transform.position, Level.Camera.transform.forward, 5f), h => h.collider.GetComponentInParent<PortalGunItem>() != null);
