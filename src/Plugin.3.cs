@@ -77,13 +77,6 @@ namespace PortalRenderSpike
                 PortalSounds.Play("fizzle", position + forward * 3f, 0.5f);
                 return;
             }
-            // A surface facing up more steeply than MaxPortalSurfaceNormalY allows, such as the floor, takes no portal.
-            if (wallHit.normal.y > MaxPortalSurfaceNormalY)
-            {
-                Log.LogWarning($"[PortalRenderSpike] Portal {id} FIZZLE: '{wallHit.collider.gameObject.name}' faces up (normal.y={wallHit.normal.y:F2} > {MaxPortalSurfaceNormalY}) - aim at a wall.");
-                PortalSounds.Play("fizzle", wallHit.point, 0.5f);
-                return;
-            }
             Vector3 fittedPoint = wallHit.point;
             // AutoFitPoint may move the point sideways so the whole portal fits on the surface.
             // When it returns false, no nearby spot fits and the shot fizzles.
@@ -568,7 +561,10 @@ namespace PortalRenderSpike
                 }
                 // The copied mask includes the view model's layer, which the player camera renders;
                 // the portal views leave it out, as EnsureViewmodel does for portals it finds.
-                if (_viewmodel != null && _viewmodelLayer > 0) cam.cullingMask &= ~(1 << _viewmodelLayer);
+                if (_viewmodel != null && _viewmodelLayer > 0)
+                {
+                    cam.cullingMask &= ~(1 << _viewmodelLayer);
+                }
                 LogPlayerAvatarRenderers();
             }
             else

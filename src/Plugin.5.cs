@@ -757,7 +757,10 @@ namespace PortalRenderSpike
             DestroyExistingPair();
             portalA = CreatePortalAt("PortalRenderSpike_A", aperPos, Quaternion.LookRotation(Vector3.forward, Vector3.up), aperWall.GetComponent<Collider>());
             // CreatePortalAt leaves the frame to its caller, as ApplyPortalPlacement builds it.
-            if (portalA != null) portalA.RimCollider = BuildPortalAperture(portalA);
+            if (portalA != null)
+            {
+                portalA.RimCollider = BuildPortalAperture(portalA);
+            }
             int rimBoxes = portalA?.RimCollider != null ? portalA.RimCollider.GetComponentsInChildren<Collider>().Length : 0;
             // The rim frame must have at least four colliders.
             bool rimOk = rimBoxes >= 4;

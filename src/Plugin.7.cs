@@ -667,7 +667,7 @@ namespace PortalRenderSpike
             }
             if (t.RenderClone == null)
             {
-                t.RenderClone = BuildRenderClone(obj);
+                t.RenderClone = BuildRenderClone(obj, GetSliceShader());
             }
             if (t.RenderClone == null)
             {
@@ -698,11 +698,12 @@ namespace PortalRenderSpike
 
         /// <summary>
         /// A look-alike of the item for the exit side: a new tree with a MeshFilter and
-        /// MeshRenderer copy of each enabled mesh renderer, sharing its mesh and materials, and no
-        /// collider, body or script, so it can never be grabbed or collide. Null when the item has
-        /// nothing to draw.
+        /// MeshRenderer copy of each enabled mesh renderer, sharing its mesh, and no collider, body
+        /// or script, so it can never be grabbed or collide. With a slice shader each part draws
+        /// copies of the item's materials that use it (the item's own stay untouched); without
+        /// one it shares the item's materials. Null when the item has nothing to draw.
         /// </summary>
-        private static GameObject BuildRenderClone(PhysGrabObject obj)
+        private static GameObject BuildRenderClone(PhysGrabObject obj, Shader slice)
         {
             Transform src = obj.transform;
             Quaternion toLocal = Quaternion.Inverse(src.rotation);
@@ -724,7 +725,13 @@ namespace PortalRenderSpike
                 part.transform.localRotation = toLocal * r.transform.rotation;
                 part.transform.localScale = r.transform.lossyScale;
                 part.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
-                part.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
+                Material[] mats = r.sharedMaterials;
+                for (int i = 0; slice != null && i < mats.Length; i++)
+                {
+                    if (mats[i] != null)
+                        mats[i] = new Material(mats[i]) { shader = slice };
+                }
+                part.AddComponent<MeshRenderer>().sharedMaterials = mats;
             }
             return root;
         }

@@ -97,9 +97,6 @@ public class PortalFireTests : PortalWorld
         Assert.Contains("FIZZLE: only non-placeable geometry ('Valuable Vase'", Log);
         Assert.Single(Played("fizzle"));
         Assert.Same(placed, A);
-        Fire("Mouse0", 0f, 60f);
-        Assert.Contains("Portal A FIZZLE: 'Floor' faces up (normal.y=1.00 > 0.35)", Log);
-        Assert.Same(placed, A);
         // Looking steeply up, the held gun is pulled onto the ray: it neither takes nor blocks the shot.
         Do("aim 0 -60", "frames 30");
         Assert.Contains(Physics.RaycastAll(Level.Camera.transform.position, Level.Camera.transform.forward, 5f), h => h.collider.GetComponentInParent<PortalGunItem>() != null);
@@ -107,6 +104,12 @@ public class PortalFireTests : PortalWorld
         Assert.Contains("Portal A FIZZLE: no surface within 120m", Log);
         Assert.DoesNotContain("Portal Gun", Log.Substring(Log.LastIndexOf("FIZZLE")));
         Assert.Same(placed, A);
+        // The floor takes one too: falling into B there, the player comes out of A, the fall turned along A's facing.
+        Fire("Mouse1", 0f, 50f);
+        Assert.Contains("Portal B PLACED on 'Floor'", Log);
+        Do("pos 0 0 2.5", "vel 0 -1 0", "frames 45");
+        Assert.Contains("Teleported player PortalRenderSpike_B -> PortalRenderSpike_A", Log);
+        Near(A.Quad.forward, Level.Player.rb.velocity);
     }
 
     [Fact]

@@ -242,7 +242,21 @@ public class TravelItemTests : TravelWorld
         Near(new Vector3(10.14f, 1.6f, 0f), clone.position);
         Near(Vector3.left, clone.forward);
         Assert.Null(clone.GetComponentInChildren<Collider>());
-        Steps(5);
+        // Drawn with copies on the slice shader, cut at B's plane (n, -n·p); the item's own materials untouched.
+        Material sliced = clone.GetComponentInChildren<Renderer>().sharedMaterial;
+        Assert.Equal("Custom/PortalSlice", sliced.shader.name);
+        Vector4 plane = sliced.GetVector("_PortalSlicePlane");
+        Near(Vector3.left, plane);
+        Assert.Equal(9.95f, plane.w, 3);
+        Material own = V.GetComponent<Renderer>().sharedMaterial;
+        Assert.Equal("Standard", own.shader.name);
+        // Without a slice shader the rebuilt clone shares the item's materials.
+        Set("_sliceShader", null);
+        Object.Destroy(clone.gameObject);
+        Steps(1);
+        clone = GameObject.Find("Valuable Vase (portal clone)").transform;
+        Assert.Same(own, clone.GetComponentInChildren<Renderer>().sharedMaterial);
+        Steps(4);
         Assert.DoesNotContain(Tp, Log);
         Steps(1);
         Assert.Contains(Tp + " PortalRenderSpike_A -> PortalRenderSpike_B", Log);

@@ -106,7 +106,7 @@ public sealed class Shader : Object
     public static Shader Find(string name) => name != null && s_Shaders.TryGetValue(name, out var s) ? s : null;
 }
 
-// Keeps the int and texture properties, the only ones read back.
+// Keeps the int, vector and texture properties, the only ones read back.
 public class Material : Object
 {
     Dictionary<string, object> m_Props = new Dictionary<string, object>();
@@ -122,7 +122,8 @@ public class Material : Object
     public void SetInt(string name, int value) => m_Props[name] = (float)value;
     public int GetInt(string name) => (int)Get(name, 0f);
     public void SetColor(string name, Color value) { }
-    public void SetVector(string name, Vector4 value) { }
+    public void SetVector(string name, Vector4 value) => m_Props[name] = value;
+    public Vector4 GetVector(string name) => Get(name, default(Vector4));
     public void SetTexture(string name, Texture value) => m_Props[name] = value;
     public Texture GetTexture(string name) => Get<Texture>(name, null);
     public void SetTextureOffset(string name, Vector2 value) { }
