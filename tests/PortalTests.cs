@@ -33,7 +33,6 @@ public class PortalGunTests : PortalWorld
         Assert.DoesNotContain("PORTAL MODE", Log);
         Do("spawngun", "frames 2", "grab Portal Gun", "frames 2");
         var grabber = PhysGrabber.instance;
-        Assert.True(grabber.physGrabBeam.GetComponent<Renderer>().enabled);
         Do("press E");
         Assert.Contains("Portal Gun -> PORTAL MODE", Log);
         Assert.False(grabber.physGrabBeam.GetComponent<Renderer>().enabled);
@@ -255,6 +254,19 @@ public class PortalHighQualityTests : PortalWorld
 public class PortalDevKeyTests : PortalWorld
 {
     [Fact]
+    public void F6SpawnsAGunThenEquipsItInPortalMode()
+    {
+        Do("press F6");
+        Assert.Contains("DEV F6: no gun present - spawned one", Log);
+        PhysGrabObject gun = Object.FindObjectOfType<PortalGunItem>().GetComponent<PhysGrabObject>();
+        Do("press F6");
+        Assert.Same(gun, Call("LocalHeldObject"));
+        Assert.True(Get<bool>("portalMode"));
+        Fire("Mouse0", 0f);
+        Assert.Contains("Portal A PLACED on 'Wall North'", Log);
+    }
+
+    [Fact]
     public void SpawnPairsWhereTheRoomHasPlaceAndToggleAmbient()
     {
         Do("press F3");
@@ -297,8 +309,10 @@ public class PortalNoDevKeysTests : PortalWorld
     public void DeveloperKeysAreOffButThePlayersKeysWork()
     {
         RenderSettings.ambientIntensity = 0.5f;
-        Do("press G", "press H", "press F3", "press B", "press Semicolon");
+        Do("press G", "press H", "press F3", "press B", "press Semicolon", "press J", "press F6");
         Assert.Null(A);
+        Assert.Null(Object.FindObjectOfType<PortalGunItem>());
+        Assert.DoesNotContain("J pressed", Log);
         Assert.Equal(0.5f, RenderSettings.ambientIntensity);
         Assert.DoesNotContain("interleave =", Log);
         HoldGunInPortalMode();

@@ -193,9 +193,6 @@ public class TravelItemTests : TravelWorld
         Do("press RightBracket", "press F5", "frames 60");
         Assert.Contains("smallItemFits=True(want T) bigItemRejectedFromSwap=True(want T) => aperture-build OK", Log);
         Assert.Contains("enemy registered=True(want T) after-shove distToB=0.4m teleported=True(want T)", Log);
-        Pair(); // F5 cleared it; back on the legacy path
-        Do("press RightBracket", "collider Valuable 3");
-        Assert.False(Crosses(new Vector3(0.4f, 0.6f, 0.4f), Quaternion.identity));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public enum PrimitiveType { Cube = 3, Plane = 4, Quad = 5 }
+public enum PrimitiveType { Cube = 3, Quad = 5 }
 
 public class Object
 {
@@ -36,9 +36,6 @@ public class Object
         return Compare(this, other as Object);
     }
     public override int GetHashCode() => m_InstanceID;
-
-    // A copy of a non-scene object (material, mesh, texture, scriptable object...).
-    internal virtual Object CloneAsset() => (Object)MemberwiseClone();
 
     public static void Destroy(Object obj) => Destroy(obj, 0f);
     public static void Destroy(Object obj, float t)
@@ -225,7 +222,7 @@ public class GameObject : Object
     public static GameObject Find(string name) => Scene.objects.FirstOrDefault(g => g.name == name && Scene.Live(g));
 
     // Cube: unit box, MeshRenderer + BoxCollider. Quad: unit quad in XY with a flat BoxCollider standing in for its
-    // MeshCollider. Plane: 10x10 in XZ, flat BoxCollider.
+    // MeshCollider.
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
         Vector3 size;
@@ -233,8 +230,7 @@ public class GameObject : Object
         {
             case PrimitiveType.Cube: size = Vector3.one; break;
             case PrimitiveType.Quad: size = new Vector3(1f, 1f, 0f); break;
-            case PrimitiveType.Plane: size = new Vector3(10f, 0f, 10f); break;
-            default: throw new NotSupportedException($"CreatePrimitive({type}) is not in this stand-in (Cube, Quad and Plane are).");
+            default: throw new NotSupportedException($"CreatePrimitive({type}) is not in this stand-in (Cube and Quad are).");
         }
         var go = new GameObject(type.ToString());
         go.AddComponent<MeshFilter>().sharedMesh = Mesh.Box(type.ToString(), size);
@@ -424,17 +420,10 @@ internal static class Scene
         }
     }
 
-    // Copy of a hierarchy (or of a non-scene object), fields remapped inside the copy, then Awake/OnEnable.
+    // Copy of a hierarchy, fields remapped inside the copy, then Awake/OnEnable.
     internal static Object Clone(Object original, Transform parent, bool worldStays, (Vector3 pos, Quaternion rot)? pose)
     {
         if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
-        if (!(original is GameObject) && !(original is Component))
-        {
-            var copy = original.CloneAsset();
-            copy.m_InstanceID = Object.NewId(); copy.m_Destroyed = false;
-            copy.name = original.name + "(Clone)";
-            return copy;
-        }
         GameObject src = original is Component oc ? oc.gameObject : (GameObject)original;
         var map = new Dictionary<Object, Object>();
         GameObject root = CopyTree(src, map);

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
 public enum TextureWrapMode { Repeat }
 public enum CameraClearFlags { Skybox = 1 }
 public enum LightType { Spot = 0, Point = 2 }
@@ -93,7 +93,6 @@ public class SkinnedMeshRenderer : Renderer
 {
     public Mesh sharedMesh { get; }
     public bool updateWhenOffscreen { get; set; }
-    internal override Mesh BoundsMesh => sharedMesh;
 }
 
 public sealed class Shader : Object
@@ -128,7 +127,6 @@ public class Material : Object
     public Texture GetTexture(string name) => Get<Texture>(name, null);
     public void SetTextureOffset(string name, Vector2 value) { }
     public void CopyPropertiesFromMaterial(Material m) => m_Props = new Dictionary<string, object>(m.m_Props);
-    internal override Object CloneAsset() { var c = (Material)base.CloneAsset(); c.CopyPropertiesFromMaterial(this); c.m_Owner = null; return c; }
 }
 
 public class Texture : Object
@@ -155,7 +153,7 @@ public sealed class Texture2D : Texture
     // Stored as the format holds it: 8-bit channels, no alpha in RGB formats.
     Color Store(Color c)
     {
-        if (format == TextureFormat.RGBA32 || format == TextureFormat.ARGB32 || format == TextureFormat.RGB24) c = (Color32)c;
+        if (format == TextureFormat.RGBA32 || format == TextureFormat.RGB24) c = (Color32)c;
         if (format == TextureFormat.RGB24) c.a = 1f;
         return c;
     }
