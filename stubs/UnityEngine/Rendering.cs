@@ -153,7 +153,7 @@ public sealed class Texture2D : Texture
     // Stored as the format holds it: 8-bit channels, no alpha in RGB formats.
     Color Store(Color c)
     {
-        if (format == TextureFormat.RGBA32 || format == TextureFormat.RGB24) c = (Color32)c;
+        c = (Color32)c;
         if (format == TextureFormat.RGB24) c.a = 1f;
         return c;
     }
