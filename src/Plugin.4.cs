@@ -64,12 +64,13 @@ public partial class Plugin : BaseUnityPlugin
             if (bx <= 0.001f) return;
             var box = new GameObject("ApertureBox");
             box.transform.SetParent(root.transform, false);
-            // Boxes sit at local z = zc (-0.255), behind the quad plane, so they fill the wall
+            // Boxes sit at local z = zc (-0.255), ApertureBoxDepth (0.35) deep: 0.08 to 0.43 behind
+            // the quad plane, just inside the wall face (0.05 behind it), so they fill the wall
             // around the opening and stay off the quad face.
             box.transform.localPosition = new Vector3((cxMin + cxMax) * 0.5f, cy, zc);
             box.layer = def;
             var col = box.AddComponent<BoxCollider>();
-            col.size = new Vector3(bx, rh, MaxPortalSurfaceNormalY);
+            col.size = new Vector3(bx, rh, ApertureBoxDepth);
             col.material = frictionless;
             boxCount++;
         }

@@ -432,9 +432,9 @@ namespace PortalRenderSpike
             float velAlongEntry = ((obj.rb != null) ? Vector3.Dot(obj.rb.velocity, -t.Portal.Quad.forward) : 0f);
 
             bool heldThroughBinding = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
-            // Parity falls back to 0 as soon as nobody is grabbing, and this happens before the
-            // wantHole test reads it.
-            if (t.Parity == 1 && !heldThroughBinding)
+            // Parity falls back to 0 once nobody is grabbing and the grace is over, and this
+            // happens before the wantHole test reads it.
+            if (t.Parity == 1 && !heldThroughBinding && !heldThrough)
                 t.Parity = 0;
             bool wantHole = (centerInOval && (heading || velAlongEntry > 0.1f || heldThroughBinding)) || t.Parity == 1;
             if (wantHole && !t.HoleOpen)
@@ -608,9 +608,10 @@ namespace PortalRenderSpike
             if (obj.rb != null)
             {
                 t.Body = obj.rb;
-                t.PrevMaxDepen = obj.rb.maxDepenetrationVelocity;
+                if (t.PrevMaxDepen < 0f) t.PrevMaxDepen = obj.rb.maxDepenetrationVelocity;
                 // The original depenetration speed is kept for CloseTravellerHole, which restores
-                // it; -1 there marks that nothing is saved.
+                // it; -1 there marks that nothing is saved, and a hole opened again (a grab-through
+                // once the grab registers) keeps the speed saved first.
                 obj.rb.maxDepenetrationVelocity = 2f;
             }
         }
@@ -640,6 +641,10 @@ namespace PortalRenderSpike
             t.IgnoredEnv.Clear();
             if (t.RenderClone != null)
             {
+                // The clone's slice-shader copies are its own, so they go with it.
+                foreach (Renderer r in t.RenderClone.GetComponentsInChildren<Renderer>())
+                    foreach (Material m in r.sharedMaterials)
+                        if (m != null && _sliceShader != null && m.shader == _sliceShader) Object.Destroy(m);
                 Object.Destroy(t.RenderClone);
                 t.RenderClone = null;
             }
@@ -655,6 +660,9 @@ namespace PortalRenderSpike
             {
                 if (t.RenderClone != null)
                 {
+                    foreach (Renderer r in t.RenderClone.GetComponentsInChildren<Renderer>())
+                        foreach (Material m in r.sharedMaterials)
+                            if (m != null && _sliceShader != null && m.shader == _sliceShader) Object.Destroy(m);
                     Object.Destroy(t.RenderClone);
                     t.RenderClone = null;
                 }
@@ -685,9 +693,9 @@ namespace PortalRenderSpike
                 Renderer[] rs = t.RenderClone.GetComponentsInChildren<Renderer>();
                 foreach (Renderer r in rs)
                 {
-                    // Reading r.materials gives per-renderer material instances, so the plane is
-                    // set only on this clone.
-                    Material[] mats = r.materials;
+                    // The clone's materials are its own slice-shader copies (BuildRenderClone), so
+                    // the plane is set only on this clone.
+                    Material[] mats = r.sharedMaterials;
                     foreach (Material m in mats)
                     {
                         if (m != null) m.SetVector("_PortalSlicePlane", plane);

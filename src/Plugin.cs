@@ -640,6 +640,7 @@ namespace PortalRenderSpike
         private const float ShowcasePortalBExtraDistance = 8f;
         private const float PortalFireRange = 120f;
         private const float MaxPortalSurfaceNormalY = 0.35f;
+        private const float ApertureBoxDepth = 0.35f;
         private bool multiplayerWarned;
         private NetworkedEvent _fireEvent;
         private NetworkedEvent _clearEvent;

@@ -167,15 +167,24 @@ public class TravelItemTests : TravelWorld
         // Seen through A from 1.95 m: B's far side is reached to 2.05 m, so 2.7 m beyond B is too far.
         Do("press RightBracket", "pos 0 0 8", "place Valuable 7 1.6 0", "frames 2");
         Assert.Equal(Aim.State.Default, Aim.instance.state);
-        Do("place Valuable 8.5 1.6 0", "frames 2");
+        // 1.95 m out of B, past the 1.8 m register slab: untracked until the grab-through.
+        Do("place Valuable 8 1.6 0", "frames 2");
         Assert.Equal(Aim.State.Cursor, Aim.instance.state);
-        Do("hold Mouse0", "frames 30");
+        // The grabber's hold reported late (as over the network): the 0.4 s grace keeps the grab-through.
+        Do("hold Mouse0", "frames 1");
+        V.playerGrabbing.Clear();
+        Do("frames 2 20");
+        Assert.Same(V, Get<PhysGrabObject>("_gtHeld"));
+        V.playerGrabbing.Add(PhysGrabber.instance);
+        Do("frames 30");
         Assert.Same(V, Held);
-        Near(new Vector3(8.8f, 1.6f, 0f), V.midPoint, 0.1f);
+        Near(new Vector3(8.25f, 1.6f, 0f), V.midPoint, 0.1f);
         Do("aim 60 0", "frames 12");
         Assert.Same(V, Held);
         Do("frames 6");
         Assert.Contains("Grab-through released (aim left the portal)", Log);
+        // Its hole, opened by the grab-through, gives the depenetration speed back on release.
+        Assert.Equal(10f, V.rb.maxDepenetrationVelocity);
         Do("release Mouse0", "press F7", "frames 120");
         Assert.Contains("grab-through HOLDS ✓", Log);
         Assert.Contains("crossing swap FIRED ✓", Log);
