@@ -96,7 +96,7 @@ namespace PortalRenderSpike {
             float t = Vector3.Dot(p.Quad.position - srcPos, n) / denom;
             // t is the distance along srcFwd to the portal plane. Only hits within 12 units ahead
             // count, so a distant portal the beam happens to aim at gets no proxy.
-            if (t <= 0f || t > 12f) return false;
+            if (t <= 0f || t > FlashlightThroughRange) return false;
             Vector3 hit = srcPos + srcFwd * t;
             Vector3 onQuad = hit - p.Quad.position;
             float lx = Vector3.Dot(onQuad, p.Quad.right);
@@ -128,7 +128,7 @@ namespace PortalRenderSpike {
             float yDist = Vector3.Dot(rel, link.Quad.right);
             float wDist = Vector3.Dot(rel, link.Quad.up);
             bool inRect = Mathf.Abs(yDist) < 0.65f && Mathf.Abs(wDist) < 1.5f;
-            Log.LogInfo($"[PortalRenderSpike] ZONE-DIAG {link.Quad.name}: zDist={xDist:F2} xDist={yDist:F2} yDist={wDist:F2} withinRect={inRect} (need |x|<{0.65f:F2} |y|<{1.5f:F2} 0<z<{0.4f:F2}) renderCount={link.RenderCount} camPos={link.PortalCam.transform.position} cooldownActive={Time.time < teleportCooldownUntil}");
+            Log.LogInfo($"[PortalRenderSpike] ZONE-DIAG {link.Quad.name}: zDist={xDist:F2} xDist={yDist:F2} yDist={wDist:F2} withinRect={inRect} (need |x|<{0.65f:F2} |y|<{1.5f:F2} 0<z<{ProximityTeleportDepth:F2}) renderCount={link.RenderCount} camPos={link.PortalCam.transform.position} cooldownActive={Time.time < teleportCooldownUntil}");
         }
 
         private PhysGrabObject LocalHeldObject() {
@@ -345,9 +345,8 @@ namespace PortalRenderSpike {
 
             Vector3 origin = pc.transform.position + Vector3.up * 0.5f;
             RaycastHit firstHit;
-            const float MaxSearchDist = 10f;
             if (!FindNearestWall(origin, pc.transform, out firstHit)) {
-                Log.LogWarning($"F3: no wall found within {MaxSearchDist}m in forward/right/left/back directions (F7's search pattern) - move closer to a wall and retry.");
+                Log.LogWarning($"F3: no wall found within {WallSearchDistance}m in forward/right/left/back directions (F7's search pattern) - move closer to a wall and retry.");
                 return;
             }
 
@@ -358,18 +357,18 @@ namespace PortalRenderSpike {
 
             // Moves 10 along the wall and 1 out from it, then casts back toward the wall, looking
             // for a spot on the same wall for Portal B.
-            Vector3 offsetStart = firstHit.point + tangent * 10f + firstHit.normal * 1f;
+            Vector3 offsetStart = firstHit.point + tangent * PortalSeparationDistance + firstHit.normal * 1f;
             RaycastHit secondHit;
             string usedStrategy;
 
-            bool found = Physics.Raycast(offsetStart, -firstHit.normal, out secondHit, 10f);
+            bool found = Physics.Raycast(offsetStart, -firstHit.normal, out secondHit, WallSearchDistance);
             usedStrategy = "same-wall tangent offset (10m)";
             if (!found) {
                 found = FindNearestWall(offsetStart, pc.transform, out secondHit);
                 usedStrategy = "general 4-direction search from tangent-offset point";
             }
             if (!found) {
-                found = Physics.Raycast(origin, -pc.transform.forward, out secondHit, 10f);
+                found = Physics.Raycast(origin, -pc.transform.forward, out secondHit, WallSearchDistance);
                 usedStrategy = "opposite-wall fallback from player position";
             }
             if (!found) {
@@ -560,7 +559,7 @@ namespace PortalRenderSpike {
             tangentGuide.Normalize();
             Vector3 forward = Vector3.Cross(tangentGuide, right).normalized;
             int defaultLayer = LayerMask.NameToLayer("Default");
-            float searchRadius = Mathf.Max(PortalWidth, 2.2f) * 0.6f;
+            float searchRadius = Mathf.Max(PortalWidth, PortalHeight) * 0.6f;
             // Searches in rings of radius NearClipLimit, NearClipLimit×2 and so on, with 8
             // directions 45 degrees apart per ring. The nearest ring that fits wins.
             for (float r = NearClipLimit; r <= searchRadius; r += NearClipLimit) {

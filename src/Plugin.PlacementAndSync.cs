@@ -29,7 +29,7 @@ namespace PortalRenderSpike
             Vector3 position = playerCam.transform.position;
             Vector3 forward = playerCam.transform.forward;
             PhysGrabObject ownGrab = LocalHeldPortalGun();
-            RaycastHit[] hits = UnityEngine.Physics.RaycastAll(position, forward, 120f, -1, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = UnityEngine.Physics.RaycastAll(position, forward, PortalFireRange, -1, QueryTriggerInteraction.Ignore);
             // RaycastAll returns hits in no set order, so they are sorted nearest-first and the
             // first placeable surface along the ray wins.
             Array.Sort(hits, (RaycastHit a, RaycastHit b) => a.distance.CompareTo(b.distance));
@@ -68,11 +68,11 @@ namespace PortalRenderSpike
             {
                 if (blockerName != null)
                 {
-                    Log.LogWarning($"[PortalRenderSpike] Portal {id} FIZZLE: only non-placeable geometry ('{blockerName}' - a movable/door/cart/breakable) in the aim path within {120f:F0}m; no static wall behind it.");
+                    Log.LogWarning($"[PortalRenderSpike] Portal {id} FIZZLE: only non-placeable geometry ('{blockerName}' - a movable/door/cart/breakable) in the aim path within {PortalFireRange:F0}m; no static wall behind it.");
                 }
                 else
                 {
-                    Log.LogInfo($"[PortalRenderSpike] Portal {id} FIZZLE: no surface within {120f:F0}m of the aim ray.");
+                    Log.LogInfo($"[PortalRenderSpike] Portal {id} FIZZLE: no surface within {PortalFireRange:F0}m of the aim ray.");
                 }
                 PortalSounds.Play("fizzle", position + forward * 3f, 0.5f);
                 return;
@@ -88,16 +88,17 @@ namespace PortalRenderSpike
             }
             wallHit.point = fittedPoint;
             PortalLink other = ((id == PortalId.Blue) ? portalB : portalA);
-            // 1.3 equals the quad's X scale, the portal width. Centres closer than that would
-            // overlap the partner portal.
-            if (other != null && Vector3.Distance(wallHit.point, other.Quad.position) < 1.3f)
+            // PortalWidth is the quad's X scale. Centres closer than that would overlap the
+            // partner portal.
+            if (other != null && Vector3.Distance(wallHit.point, other.Quad.position) < PortalWidth)
             {
-                Log.LogWarning($"[PortalRenderSpike] Portal {id} FIZZLE: aim point is only {Vector3.Distance(wallHit.point, other.Quad.position):F2}m from the other portal (< portal width {1.3f}m) - pick a spot farther away.");
+                Log.LogWarning($"[PortalRenderSpike] Portal {id} FIZZLE: aim point is only {Vector3.Distance(wallHit.point, other.Quad.position):F2}m from the other portal (< portal width {PortalWidth}m) - pick a spot farther away.");
                 return;
             }
-            // The portal sits 0.05 off the wall so the screen does not z-fight with the surface.
+            // The portal sits InsetFromWall off the wall so the screen does not z-fight with the
+            // surface.
             // CreatePortal uses the same offset.
-            Vector3 portalPos = wallHit.point + wallHit.normal * 0.05f;
+            Vector3 portalPos = wallHit.point + wallHit.normal * InsetFromWall;
             Quaternion rotation = PortalRotationForNormal(wallHit.normal);
             ApplyPortalPlacement(id, portalPos, rotation);
             // Placement is applied locally first, then sent to the others. The event uses
@@ -189,14 +190,14 @@ namespace PortalRenderSpike
         {
             // The payload order is tag, id, position, rotation. TryApplyRemoteFire reads the same
             // indices, so both methods must change together.
-            return new object[4] { "PGUN.v1", (byte)id, pos, rot };
+            return new object[4] { MpMagic, (byte)id, pos, rot };
         }
 
         private bool TryApplyRemoteFire(object[] a)
         {
             // Payloads that are too short or carry a different tag are ignored, so peers using
             // another format do not place portals.
-            if (a == null || a.Length < 4 || (a[0] as string) != "PGUN.v1")
+            if (a == null || a.Length < 4 || (a[0] as string) != MpMagic)
             {
                 return false;
             }
@@ -242,7 +243,7 @@ namespace PortalRenderSpike
             {
                 try
                 {
-                    _clearEvent.RaiseEvent(new object[1] { "PGUN.v1" }, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
+                    _clearEvent.RaiseEvent(new object[1] { MpMagic }, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
                 }
                 catch (Exception ex)
                 {
@@ -256,7 +257,7 @@ namespace PortalRenderSpike
             try
             {
                 // A clear removes both portals plus any straddlers. Only the tag is checked.
-                if (data.CustomData is object[] payload && payload.Length >= 1 && (payload[0] as string) == "PGUN.v1")
+                if (data.CustomData is object[] payload && payload.Length >= 1 && (payload[0] as string) == MpMagic)
                 {
                     DestroyStraddlers();
                     DestroyExistingPair();
@@ -440,7 +441,7 @@ namespace PortalRenderSpike
         {
             float startTime = Time.time;
             Rigidbody rb = controller.rb;
-            while (Time.time - startTime < 3f)
+            while (Time.time - startTime < SelfWalkMaxSeconds)
             {
                 // A teleport sets teleportCooldownUntil into the future, so a time before it means
                 // the walk got through.
@@ -464,7 +465,7 @@ namespace PortalRenderSpike
                 // unchanged.
                 if (toPortal.sqrMagnitude > 0.0001f)
                 {
-                    Vector3 walkVelocity = toPortal.normalized * 3f;
+                    Vector3 walkVelocity = toPortal.normalized * SelfWalkSpeed;
                     rb.velocity = new Vector3(walkVelocity.x, rb.velocity.y, walkVelocity.z);
                 }
                 // Velocity is written once per physics step, matching the rigidbody update.
@@ -472,7 +473,7 @@ namespace PortalRenderSpike
             }
             // -1 marks a portal A that was gone when the walk timed out.
             float distance = ((portalA != null) ? Vector3.Distance(controller.transform.position, portalA.Quad.position) : (-1f));
-            Log.LogWarning($"SELF-WALK: TIMED OUT after {3f:F0}s without a teleport - player at {controller.transform.position}, {distance:F2}m from portal A. Something blocked the path or the crossing check didn't trigger; this is a real verification signal, not noise.");
+            Log.LogWarning($"SELF-WALK: TIMED OUT after {SelfWalkMaxSeconds:F0}s without a teleport - player at {controller.transform.position}, {distance:F2}m from portal A. Something blocked the path or the crossing check didn't trigger; this is a real verification signal, not noise.");
             selfWalkRoutine = null;
         }
 
@@ -489,7 +490,7 @@ namespace PortalRenderSpike
             };
             foreach (Vector3 direction in directions)
             {
-                if (UnityEngine.Physics.Raycast(origin, direction, out hit, 10f))
+                if (UnityEngine.Physics.Raycast(origin, direction, out hit, WallSearchDistance))
                 {
                     return true;
                 }
@@ -509,7 +510,7 @@ namespace PortalRenderSpike
 
         private PortalLink CreatePortal(string name, RaycastHit wallHit)
         {
-            Vector3 pos = wallHit.point + wallHit.normal * 0.05f;
+            Vector3 pos = wallHit.point + wallHit.normal * InsetFromWall;
             Quaternion rot = PortalRotationForNormal(wallHit.normal);
             return CreatePortalAt(name, pos, rot, wallHit.collider);
         }
@@ -527,7 +528,7 @@ namespace PortalRenderSpike
             }
             quad.transform.SetPositionAndRotation(pos, rot);
             // The ellipse mesh has radius 0.5, so this scale gives a portal 1.3 wide and 2.2 tall.
-            quad.transform.localScale = new Vector3(1.3f, 2.2f, 1f);
+            quad.transform.localScale = new Vector3(PortalWidth, PortalHeight, 1f);
             MeshFilter meshFilter = quad.GetComponent<MeshFilter>();
             if (meshFilter != null)
             {
@@ -582,7 +583,7 @@ namespace PortalRenderSpike
             renderTexture.name = name + "_RT";
             cam.targetTexture = renderTexture;
             cam.rect = new Rect(0f, 0f, 1f, 1f);
-            cam.farClipPlane = 150f;
+            cam.farClipPlane = PortalCamFarPlane;
             Material material = new Material(FindPortalShader());
             material.mainTexture = renderTexture;
             // displayMask starts at 1. UpdatePortalActivationVisuals sets the real value after

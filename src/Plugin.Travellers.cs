@@ -117,7 +117,7 @@ namespace PortalRenderSpike
                 {
                     Portal = exit,
                     PrevSideZ = side,
-                    Armed = side > 0.04f,
+                    Armed = side > TravellerCrossEps,
                     Parity = 1,
                     HeldThroughGraceUntil = Time.time + 0.4f
                 };
@@ -300,7 +300,7 @@ namespace PortalRenderSpike
                 float x = Vector3.Dot(toObj, portal.Quad.right);
                 float y = Vector3.Dot(toObj, portal.Quad.up);
                 float itemHalfDepth = ItemForwardHalfExtent(obj, portal);
-                if (Mathf.Abs(z) < 1.6f + itemHalfDepth && Mathf.Abs(x) < 1.0f && Mathf.Abs(y) < 2.3f)
+                if (Mathf.Abs(z) < TravellerRegisterSlab + itemHalfDepth && Mathf.Abs(x) < 1.0f && Mathf.Abs(y) < 2.3f)
                 {
                     // Registering only starts tracking; no collisions are ignored until
                     // AdvanceTraveller opens the hole.
@@ -354,7 +354,7 @@ namespace PortalRenderSpike
                         (clear ?? (clear = new List<PhysGrabObject>())).Add(obj);
                         continue;
                     }
-                    if (obj.transform.position.y > -40f)
+                    if (obj.transform.position.y > FallRescueY)
                         continue;
                     TruckSafetySpawnPoint safe = TruckSafetySpawnPoint.instance;
                     if (!safe)
@@ -418,7 +418,7 @@ namespace PortalRenderSpike
             if (!heldThrough)
             {
                 // Left the portal's surroundings: close the hole and stop tracking.
-                if (Mathf.Abs(z) > 2.2f + itemHalfDepth || Mathf.Abs(x) > 1.45f || Mathf.Abs(y) > 2.8f)
+                if (Mathf.Abs(z) > TravellerDeregisterSlab + itemHalfDepth || Mathf.Abs(x) > 1.45f || Mathf.Abs(y) > 2.8f)
                 {
                     CloseTravellerHole(t);
                     _travellers.Remove(obj);
@@ -454,7 +454,7 @@ namespace PortalRenderSpike
             }
             // An object is armed at 0.04 m in front, and a swap needs -0.04 m behind. The 0.08 m
             // dead band stops swaps from jittering at the plane.
-            if (z > 0.04f)
+            if (z > TravellerCrossEps)
                 t.Armed = true;
             UpdateRenderClone(obj, t, z);
 
@@ -463,8 +463,8 @@ namespace PortalRenderSpike
             bool fitsToCross = enemyEscort || t.WallOpened;
             float itemSwapCD;
             bool itemSwapBusy = itemTeleportCooldownUntil.TryGetValue(obj, out itemSwapCD) && Time.time < itemSwapCD;
-            bool entryWeld = t.Armed && z < -0.04f && fitsToCross;
-            bool graceShortfall = heldThrough && z < -0.04f && fitsToCross;
+            bool entryWeld = t.Armed && z < -TravellerCrossEps && fitsToCross;
+            bool graceShortfall = heldThrough && z < -TravellerCrossEps && fitsToCross;
             // Swaps are spaced by 0.1 s per traveller and by a 0.25 s cooldown per object.
             if ((entryWeld || graceShortfall) && !itemSwapBusy && Time.time - t.LastSwapTime > 0.1f)
             {

@@ -101,12 +101,12 @@ namespace PortalRenderSpike
             float distB = Vector3.Distance(position, b.Quad.position);
             // Only a sound within 12 m of a portal is relayed, through the nearer portal. An exact
             // tie goes through A because this test uses <= and the B test uses <.
-            if (distA <= 12f && distA <= distB)
+            if (distA <= PortalSoundRelayRange && distA <= distB)
             {
                 EnemyDirector.instance.SetInvestigate(MapPointThroughPortal(position, a, b), radius, pathfindOnly);
                 return;
             }
-            if (distB <= 12f && distB < distA)
+            if (distB <= PortalSoundRelayRange && distB < distA)
             {
                 EnemyDirector.instance.SetInvestigate(MapPointThroughPortal(position, b, a), radius, pathfindOnly);
             }
@@ -248,7 +248,7 @@ namespace PortalRenderSpike
             {
                 if (player == null || player.photonView == null) { continue; }
                 Vector3 toPlayer = player.transform.position - farPortal.Quad.position;
-                if (Vector3.Dot(toPlayer, farPortal.Quad.forward) <= 0f || toPlayer.magnitude > 10f) { continue; }
+                if (Vector3.Dot(toPlayer, farPortal.Quad.forward) <= 0f || toPlayer.magnitude > PortalSightRange) { continue; }
                 ev.VisionTrigger(player.photonView.ViewID, player, false, false);
             }
         }
@@ -475,7 +475,7 @@ namespace PortalRenderSpike
             float screenDist = Vector3.Distance(playerCam.transform.position, screenSide.Quad.position);
             // Reaches just past the fog distance measured from the screen the player sees, and is
             // never below 30 m or above PortalCamFarPlane.
-            cam.farClipPlane = Mathf.Clamp(screenDist + PortalViewFogDistance + 8f, 30f, PortalCamFarPlane);
+            cam.farClipPlane = Mathf.Clamp(screenDist + PortalViewFogDistance + PortalFarMargin, 30f, PortalCamFarPlane);
             ApplyObliqueNearClip(camSide);
             // During the render the exit quad only casts shadows, so it doesn't draw over its own
             // camera. The entry screen's displayMask is zeroed, and both are put back in finally
@@ -532,7 +532,7 @@ namespace PortalRenderSpike
             // The extra 0.05 moves the plane along its normal. When the result is within
             // NearClipLimit the oblique matrix is skipped, and the projection left by
             // ResetProjectionMatrix is used instead.
-            float camSpaceDist = -Vector3.Dot(camSpacePos, camSpaceNormal) + 0.05f;
+            float camSpaceDist = -Vector3.Dot(camSpacePos, camSpaceNormal) + NearClipOffset;
             if (Mathf.Abs(camSpaceDist) > NearClipLimit)
             {
                 Vector4 clipPlane = new Vector4(camSpaceNormal.x, camSpaceNormal.y, camSpaceNormal.z, camSpaceDist);
