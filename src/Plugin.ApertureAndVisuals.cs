@@ -40,7 +40,7 @@ public partial class Plugin : BaseUnityPlugin
             // so a wall on either face of the quad is found whichever way the quad points.
             foreach (Vector3 probeDir in new[] { fwd, -fwd }) // both sides: the quad may face either way
             foreach (RaycastHit rh in Physics.RaycastAll(
-                cell + probeDir * 0.7f, -probeDir, ItemProximityTeleportDepth,
+                cell + probeDir * 0.7f, -probeDir, WallProbeLength,
                 ~0, QueryTriggerInteraction.Ignore))
             {
                 // A normal whose dot with up is above 0.7 is within about 45 degrees of vertical,
@@ -347,7 +347,7 @@ public partial class Plugin : BaseUnityPlugin
             foreach (Vector3 rd in new[] { nv, -nv }) // both directions
             {
                 foreach (RaycastHit rh in Physics.RaycastAll(
-                    pos + rd * 0.7f, -rd, ItemProximityTeleportDepth, ~0, QueryTriggerInteraction.Ignore))
+                    pos + rd * 0.7f, -rd, WallProbeLength, ~0, QueryTriggerInteraction.Ignore))
                 {
                     if (rh.collider == null || Mathf.Abs(Vector3.Dot(rh.normal, Vector3.up)) > 0.7f)
                         continue; // floors excluded

@@ -122,13 +122,11 @@ namespace PortalRenderSpike {
             Vector3 rel = playerCenter - link.Quad.position;
             float radial = rel.magnitude;
             if (radial > ActivationRadius) return;
-            // The names are shuffled against the log labels: xDist is the depth along forward
-            // (logged as zDist), yDist the sideways offset, wDist the vertical offset.
-            float xDist = Vector3.Dot(rel, link.Quad.forward);
-            float yDist = Vector3.Dot(rel, link.Quad.right);
-            float wDist = Vector3.Dot(rel, link.Quad.up);
-            bool inRect = Mathf.Abs(yDist) < 0.65f && Mathf.Abs(wDist) < 1.5f;
-            Log.LogInfo($"[PortalRenderSpike] ZONE-DIAG {link.Quad.name}: zDist={xDist:F2} xDist={yDist:F2} yDist={wDist:F2} withinRect={inRect} (need |x|<{0.65f:F2} |y|<{1.5f:F2} 0<z<{ProximityTeleportDepth:F2}) renderCount={link.RenderCount} camPos={link.PortalCam.transform.position} cooldownActive={Time.time < teleportCooldownUntil}");
+            float zDist = Vector3.Dot(rel, link.Quad.forward);
+            float xDist = Vector3.Dot(rel, link.Quad.right);
+            float yDist = Vector3.Dot(rel, link.Quad.up);
+            bool inRect = Mathf.Abs(xDist) < 0.65f && Mathf.Abs(yDist) < 1.5f;
+            Log.LogInfo($"[PortalRenderSpike] ZONE-DIAG {link.Quad.name}: zDist={zDist:F2} xDist={xDist:F2} yDist={yDist:F2} withinRect={inRect} (need |x|<{0.65f:F2} |y|<{1.5f:F2} 0<z<{ProximityTeleportDepth:F2}) renderCount={link.RenderCount} camPos={link.PortalCam.transform.position} cooldownActive={Time.time < teleportCooldownUntil}");
         }
 
         private PhysGrabObject LocalHeldObject() {
@@ -504,29 +502,28 @@ namespace PortalRenderSpike {
         }
 
         private bool PortalFitsSurface(Vector3 point, Vector3 normal) {
-            Vector3 right = normal;
-            // Builds a frame on the surface: the hit normal is right, world up projected onto the
-            // surface is the vertical guide, and world forward stands in for up when the surface
-            // is horizontal.
-            Vector3 tangentGuide = Vector3.up - Vector3.Dot(Vector3.up, right) * right;
+            // Builds a frame on the surface: world up projected onto the surface is the vertical
+            // guide (world forward stands in for up when the surface is horizontal), and the width
+            // axis runs across the surface at right angles to it.
+            Vector3 tangentGuide = Vector3.up - Vector3.Dot(Vector3.up, normal) * normal;
             if (tangentGuide.sqrMagnitude < 0.0001f) {
-                tangentGuide = Vector3.forward - Vector3.Dot(Vector3.forward, right) * right;
+                tangentGuide = Vector3.forward - Vector3.Dot(Vector3.forward, normal) * normal;
             }
             tangentGuide.Normalize();
-            Vector3 forward = Vector3.Cross(tangentGuide, right).normalized;
+            Vector3 widthAxis = Vector3.Cross(tangentGuide, normal).normalized;
             float halfWidth = 0.598f;
             float halfHeight = 1.012f;
             const float PortalCornerRadialLimit = 1.02f;
+            const float MaxDepthStep = 0.04f;
             for (int ix = -2; ix <= 2; ix++) {
                 for (int iy = -2; iy <= 2; iy++) {
                     float u = ix * 0.5f;
                     float v = iy * 0.5f;
                     // Samples a 5x5 grid in half steps of the half-extents. Points with u²+v² >
-                    // 1.02 are skipped, which drops the four outer corners (2.0) but keeps edge
-                    // midpoints such as (1, 0.5) at 1.25? No: that gives 1.25 too, so only samples
-                    // with u²+v² ≤ 1.02 remain, a roughly elliptical footprint of 13 points.
+                    // 1.02 are skipped, which drops the four outer corners (2.0) and points such as
+                    // (1, 0.5) at 1.25, so 13 samples remain, a roughly elliptical footprint.
                     if (u * u + v * v > PortalCornerRadialLimit) continue;
-                    Vector3 spot = point + forward * (u * halfWidth) + tangentGuide * (v * halfHeight);
+                    Vector3 spot = point + widthAxis * (u * halfWidth) + tangentGuide * (v * halfHeight);
                     // Each sample casts from 0.15 in front of the surface to 0.35 behind it.
                     // Triggers are ignored. A miss means the portal would hang over empty space.
                     if (!Physics.Raycast(spot + normal * 0.15f, -normal, out RaycastHit hit, 0.50f, ~0, QueryTriggerInteraction.Ignore)) {
@@ -537,9 +534,9 @@ namespace PortalRenderSpike {
                     if (Vector3.Dot(hit.normal, normal) < 0.96f) {
                         return false;
                     }
-                    // Each sample's depth must stay within TravellerCrossEps of the center plane,
-                    // so steps and bumps fail the fit.
-                    if (Mathf.Abs(Vector3.Dot(hit.point - point, normal)) > TravellerCrossEps) {
+                    // Each sample's depth must stay within MaxDepthStep of the center plane, so
+                    // steps and bumps fail the fit.
+                    if (Mathf.Abs(Vector3.Dot(hit.point - point, normal)) > MaxDepthStep) {
                         return false;
                     }
                 }
@@ -551,22 +548,23 @@ namespace PortalRenderSpike {
             if (PortalFitsSurface(point, normal)) {
                 return true;
             }
-            Vector3 right = normal;
-            Vector3 tangentGuide = Vector3.up - Vector3.Dot(Vector3.up, right) * right;
+            Vector3 tangentGuide = Vector3.up - Vector3.Dot(Vector3.up, normal) * normal;
             if (tangentGuide.sqrMagnitude < 0.0001f) {
-                tangentGuide = Vector3.forward - Vector3.Dot(Vector3.forward, right) * right;
+                tangentGuide = Vector3.forward - Vector3.Dot(Vector3.forward, normal) * normal;
             }
             tangentGuide.Normalize();
-            Vector3 forward = Vector3.Cross(tangentGuide, right).normalized;
+            Vector3 widthAxis = Vector3.Cross(tangentGuide, normal).normalized;
             int defaultLayer = LayerMask.NameToLayer("Default");
             float searchRadius = Mathf.Max(PortalWidth, PortalHeight) * 0.6f;
-            // Searches in rings of radius NearClipLimit, NearClipLimit×2 and so on, with 8
-            // directions 45 degrees apart per ring. The nearest ring that fits wins.
-            for (float r = NearClipLimit; r <= searchRadius; r += NearClipLimit) {
+            const float RingStep = 0.2f;
+            const float ProbeLift = 0.25f;
+            // Searches in rings of radius RingStep, RingStep×2 and so on, with 8 directions 45
+            // degrees apart per ring. The nearest ring that fits wins.
+            for (float r = RingStep; r <= searchRadius; r += RingStep) {
                 for (int i = 0; i < 8; i++) {
                     float angle = i * (Mathf.PI * 0.25f);
-                    Vector3 probe = point + forward * (Mathf.Cos(angle) * r) + tangentGuide * (Mathf.Sin(angle) * r);
-                    if (!Physics.Raycast(probe + normal * SightRelayInterval, -normal, out RaycastHit hit, 0.6f, ~0, QueryTriggerInteraction.Ignore)) continue;
+                    Vector3 probe = point + widthAxis * (Mathf.Cos(angle) * r) + tangentGuide * (Mathf.Sin(angle) * r);
+                    if (!Physics.Raycast(probe + normal * ProbeLift, -normal, out RaycastHit hit, 0.6f, ~0, QueryTriggerInteraction.Ignore)) continue;
                     // Only colliders on the Default layer are accepted as alternative spots; the
                     // original point is not held to this rule.
                     if (hit.collider == null || hit.collider.gameObject.layer != defaultLayer) continue;

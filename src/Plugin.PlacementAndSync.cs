@@ -163,19 +163,19 @@ namespace PortalRenderSpike
                     }
                 }
             }
-            PlayerController instance = PlayerController.instance;
-            if (instance != null)
+            PlayerController player = PlayerController.instance;
+            if (player != null)
             {
                 if (portalA != null)
                 {
                     // The side the player is on is recorded at placement time. Without this, a
                     // portal dropped next to the player could read as a crossing on the next
                     // check.
-                    wasInFrontOfA = Vector3.Dot(instance.transform.position - portalA.Quad.position, portalA.Quad.forward) > 0f;
+                    wasInFrontOfA = Vector3.Dot(player.transform.position - portalA.Quad.position, portalA.Quad.forward) > 0f;
                 }
                 if (portalB != null)
                 {
-                    wasInFrontOfB = Vector3.Dot(instance.transform.position - portalB.Quad.position, portalB.Quad.forward) > 0f;
+                    wasInFrontOfB = Vector3.Dot(player.transform.position - portalB.Quad.position, portalB.Quad.forward) > 0f;
                 }
             }
             UpdatePortalActivationVisuals();
@@ -190,7 +190,7 @@ namespace PortalRenderSpike
         {
             // The payload order is tag, id, position, rotation. TryApplyRemoteFire reads the same
             // indices, so both methods must change together.
-            return new object[4] { MpMagic, (byte)id, pos, rot };
+            return new object[] { MpMagic, (byte)id, pos, rot };
         }
 
         private bool TryApplyRemoteFire(object[] a)
@@ -243,7 +243,7 @@ namespace PortalRenderSpike
             {
                 try
                 {
-                    _clearEvent.RaiseEvent(new object[1] { MpMagic }, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
+                    _clearEvent.RaiseEvent(new object[] { MpMagic }, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
                 }
                 catch (Exception ex)
                 {
@@ -404,7 +404,7 @@ namespace PortalRenderSpike
                 // The temporary readback texture is destroyed on every test, so repeated tests do
                 // not keep allocating textures.
                 UnityEngine.Object.Destroy(readback);
-                float avg = (float)sum / (float)pixels.Length;
+                float avg = (float)sum / pixels.Length;
                 // A min/max spread above 8 counts as real image content. With no spread, a max of
                 // 12 or less reads as black; anything brighter is a flat clear colour.
                 string result = ((maxLum - minLum > 8) ? "NON-UNIFORM (RENDERED - real pixels; if it still looks black in-game the issue is brightness/post, not a dead RT)" : ((maxLum <= 12) ? "UNIFORM BLACK (dead or seeing nothing - check cullingMask/transform/renderCount)" : "UNIFORM NON-BLACK (clear colour only - camera renders but sees no geometry)"));
@@ -423,8 +423,8 @@ namespace PortalRenderSpike
                 Log.LogWarning("[PortalRenderSpike] J pressed but no active portal pair - spawn one first (Shift+F3 showcase recommended for verification).");
                 return;
             }
-            PlayerController instance = PlayerController.instance;
-            if (instance == null || instance.rb == null)
+            PlayerController player = PlayerController.instance;
+            if (player == null || player.rb == null)
             {
                 Log.LogWarning("[PortalRenderSpike] J pressed but PlayerController.instance/rb is null - cannot self-walk.");
                 return;
@@ -434,7 +434,7 @@ namespace PortalRenderSpike
                 StopCoroutine(selfWalkRoutine);
             }
             Log.LogInfo("SELF-WALK: driving player into portal A");
-            selfWalkRoutine = StartCoroutine(SelfWalkCoroutine(instance));
+            selfWalkRoutine = StartCoroutine(SelfWalkCoroutine(player));
         }
 
         private System.Collections.IEnumerator SelfWalkCoroutine(PlayerController controller)
@@ -481,7 +481,7 @@ namespace PortalRenderSpike
         {
             // The order sets priority: forward first, then the sides, then back. The first hit
             // within 10 wins.
-            Vector3[] directions = new Vector3[4]
+            Vector3[] directions = new[]
             {
                 reference.forward,
                 reference.right,
@@ -537,7 +537,6 @@ namespace PortalRenderSpike
             // The rim is not parented to the quad, so its own position and rotation are set from
             // the same pose.
             GameObject rim = BuildPortalGlowRim(name, pos, rot);
-            GameObject rimColl = null;
             GameObject swirlOverlay = BuildSwirlOverlay(name, quad.transform);
             GameObject camObject = new GameObject(name + "_Camera");
             camObject.transform.SetParent(quad.transform, false);
@@ -549,7 +548,7 @@ namespace PortalRenderSpike
                 // player's view.
                 cam.CopyFrom(playerCam);
                 TryClonePostProcessLayer(playerCam, cam);
-                string[] layerNames = new string[2] { "PlayerVisualsLocal", "PlayerVisuals" };
+                string[] layerNames = { "PlayerVisualsLocal", "PlayerVisuals" };
                 foreach (string layerName in layerNames)
                 {
                     int layer = LayerMask.NameToLayer(layerName);
@@ -599,7 +598,6 @@ namespace PortalRenderSpike
                 ScreenRenderer = screenRenderer,
                 Hit = wallCollider,
                 Rim = rim,
-                RimCollider = rimColl,
                 SwirlOverlay = swirlOverlay,
                 SwirlMat = swirlOverlay.GetComponent<MeshRenderer>()?.sharedMaterial
             };
@@ -622,12 +620,12 @@ namespace PortalRenderSpike
             {
                 for (int col = 0; col < 256; col++)
                 {
-                    float u = (float)col / 256f;
-                    float v = (float)row / 256f;
+                    float u = col / 256f;
+                    float v = row / 256f;
                     // There are three sine bands across u, sheared by v. The factor v × 1.15 fades
                     // the pattern out towards row 0 and reaches full strength at about v 0.87.
                     // Alpha stays between 0.3 and 1.
-                    float intensity = (Mathf.Sin(u * (float)Math.PI * 2f * 3f + v * 9f) * 0.5f + 0.5f) * Mathf.Clamp01(v * 1.15f);
+                    float intensity = (Mathf.Sin(u * Mathf.PI * 2f * 3f + v * 9f) * 0.5f + 0.5f) * Mathf.Clamp01(v * 1.15f);
                     pixels[row * 256 + col] = new Color(intensity, intensity, intensity, Mathf.Clamp01(0.3f + 0.7f * intensity));
                 }
             }
@@ -679,8 +677,8 @@ namespace PortalRenderSpike
             // 1, which keeps index j+2 valid for the final triangle.
             for (int i = 0; i <= seg; i++)
             {
-                float t = (float)i / (float)seg;
-                float angle = t * (float)Math.PI * 2f;
+                float t = (float)i / seg;
+                float angle = t * Mathf.PI * 2f;
                 vertices.Add(new Vector3(Mathf.Cos(angle) * 0.5f, Mathf.Sin(angle) * 0.5f, 0f));
                 uvs.Add(new Vector2(t, 1f));
             }
@@ -710,7 +708,7 @@ namespace PortalRenderSpike
             meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
             meshRenderer.receiveShadows = false;
             Color color = (name.Contains("_A") ? new Color(0.15f, 0.55f, 1f) : new Color(1f, 0.5f, 0.08f));
-            string[] shaderNames = new string[4] { "Sprites/Default", "Unlit/Transparent", "Unlit/Color", "Particles/Standard Unlit" };
+            string[] shaderNames = { "Sprites/Default", "Unlit/Transparent", "Unlit/Color", "Particles/Standard Unlit" };
             Shader shader = null;
             string shaderName = "NONE";
             foreach (string candidateName in shaderNames)

@@ -93,18 +93,18 @@ namespace PortalRenderSpike
             EventData evt = new EventData();
             // If serialization threw, the handler still gets an unserialized payload, so the
             // receive path is checked even when the wire check fails.
-            evt.Parameters[(byte)245] = de ?? BuildFirePayload(PortalId.A, p, rot);
+            evt.Parameters[245] = de ?? BuildFirePayload(PortalId.A, p, rot);
             // Parameter 254 carries the sender; a non-zero value makes the event look like it came
             // from a remote peer rather than the local one.
-            evt.Parameters[(byte)254] = 99;   // sender != 0 (remote peer)
+            evt.Parameters[254] = 99;   // sender != 0 (remote peer)
             OnPortalFireEvent(evt);
             bool posOk = portalA != null && Vector3.Distance(portalA.Quad.position, p) < 0.02f;
             bool rotOk = portalA != null && Quaternion.Angle(portalA.Quad.rotation, rot) < 0.5f;
 
             // Foreign-magic message (another mod reusing code 245) must be IGNORED (no throw).
             EventData foreign = new EventData();
-            foreign.Parameters[(byte)245] = new object[] { "OTHERMOD.v9", (byte)0, Vector3.zero, Quaternion.identity };
-            foreign.Parameters[(byte)254] = 99;
+            foreign.Parameters[245] = new object[] { "OTHERMOD.v9", (byte)0, Vector3.zero, Quaternion.identity };
+            foreign.Parameters[254] = 99;
             PortalLink keepA = portalA;
             OnPortalFireEvent(foreign);
             // Passes only if the handler left portalA as the very same object, meaning the foreign
@@ -113,8 +113,8 @@ namespace PortalRenderSpike
 
             EventData clr = new EventData();
             // A clear message carries only the magic string; nothing else is read from it here.
-            clr.Parameters[(byte)245] = new object[] { MpMagic };
-            clr.Parameters[(byte)254] = 99;
+            clr.Parameters[245] = new object[] { MpMagic };
+            clr.Parameters[254] = 99;
             OnPortalClearEvent(clr);
             bool cleared = portalA == null && portalB == null;
 
@@ -228,7 +228,7 @@ namespace PortalRenderSpike
             }
 
             PhysGrabObject probe = null;
-            Collider pc = null;
+            Collider probeCollider = null;
             foreach (PhysGrabObject pg in FindObjectsOfType<PhysGrabObject>())
             {
                 if (pg == null || pg.rb == null || pg.rb.isKinematic) continue;
@@ -243,14 +243,14 @@ namespace PortalRenderSpike
                 Collider c = Array.Find(pg.GetComponentsInChildren<Collider>(), x => x != null
                     && x.enabled && !x.isTrigger);
                 if (c == null || !ItemFitsOval(pg, ap)) continue;
-                probe = pg; pc = c; break;
+                probe = pg; probeCollider = c; break;
             }
-            if (probe == null || pc == null) { Log.LogInfo("[APERTURE-CATCH] no suitable fitting valuable (non-kinematic PhysGrabObject + PhysGrabObjectCollider + measurable extents) found to probe with."); return; }
+            if (probe == null || probeCollider == null) { Log.LogInfo("[APERTURE-CATCH] no suitable fitting valuable (non-kinematic PhysGrabObject + PhysGrabObjectCollider + measurable extents) found to probe with."); return; }
 
             // FITTING item: open its traveller hole and check the wall is ignored.
             ClearAllTravellers();
             Traveller fit = new Traveller { Portal = ap }; OpenTravellerHole(probe, fit);
-            bool fitNoWall = Physics.GetIgnoreCollision(pc, ap.Hit);
+            bool fitNoWall = Physics.GetIgnoreCollision(probeCollider, ap.Hit);
             bool fitSwap = ItemFitsOval(probe, ap);
             CloseTravellerHole(fit);
             // OVERSIZED: a 3m child collider makes the item fail the oval clearance.
@@ -264,7 +264,7 @@ namespace PortalRenderSpike
             Physics.SyncTransforms();
             bool bigFails = !ItemFitsOval(probe, ap);
             Traveller big = new Traveller { Portal = ap }; OpenTravellerHole(probe, big);
-            bool bigNoWall = Physics.GetIgnoreCollision(pc, ap.Hit)
+            bool bigNoWall = Physics.GetIgnoreCollision(probeCollider, ap.Hit)
                 && Physics.GetIgnoreCollision(bigIgnored, ap.Hit);
             bool bigCaught = RimNotIgnored(bigIgnored);
             CloseTravellerHole(big);

@@ -51,8 +51,7 @@ namespace PortalRenderSpike
             int mask = GetPhysGrabberMask(grabber);
             // Both portals are tried as the entry, and the first one that finds a grabbable object
             // wins because of the break.
-            PortalLink[] array = new PortalLink[2] { portalA, portalB };
-            foreach (PortalLink entry in array)
+            foreach (PortalLink entry in new[] { portalA, portalB })
             {
                 PortalLink exit = GetOtherPortal(entry);
                 if (exit == null || exit.Quad == null || entry.Quad == null)
@@ -74,12 +73,12 @@ namespace PortalRenderSpike
                 // This is whatever reach is left after the entry leg; for example, tA = 2.5 leaves
                 // 1.5 m of ray beyond the exit.
                 float remaining = 4f - tA;
-                if (!(remaining <= 0.1f) && Physics.Raycast(virtPos, virtDir, out var farHit, remaining, mask, QueryTriggerInteraction.Ignore) && (bool)farHit.collider && farHit.collider.CompareTag("Phys Grab Object"))
+                if (remaining > 0.1f && Physics.Raycast(virtPos, virtDir, out var farHit, remaining, mask, QueryTriggerInteraction.Ignore) && farHit.collider != null && farHit.collider.CompareTag("Phys Grab Object"))
                 {
                     PhysGrabObject obj = farHit.collider.GetComponentInParent<PhysGrabObject>();
                     // Kinematic bodies and anything that carries a portal gun are never offered
                     // for grab-through.
-                    if (!(obj == null) && !(obj.rb == null) && !obj.rb.isKinematic && !(obj.GetComponentInChildren<PortalGunItem>() != null))
+                    if (obj != null && obj.rb != null && !obj.rb.isKinematic && obj.GetComponentInChildren<PortalGunItem>() == null)
                     {
                         _gtHover = obj;
                         _gtExitPortal = exit;
@@ -102,8 +101,7 @@ namespace PortalRenderSpike
             // Signed distance of the object's centre in front of the exit plane; more than 0.04 m
             // in front counts as armed for a later crossing.
             float side = Vector3.Dot(obj.midPoint - exit.Quad.position, exit.Quad.forward);
-            Traveller existing;
-            if (_travellers.TryGetValue(obj, out existing))
+            if (_travellers.TryGetValue(obj, out Traveller existing))
             {
                 // Parity 1 marks the object as held through a portal; the 0.4 s grace covers the
                 // frames before the grabber reports the object as held.
@@ -251,16 +249,10 @@ namespace PortalRenderSpike
                 if (_physGrabberMaskField != null)
                 {
                     object mv = _physGrabberMaskField.GetValue(grabber);
-                    if (mv is LayerMask)
-                    {
-                        LayerMask lm = (LayerMask)mv;
+                    if (mv is LayerMask lm)
                         return lm.value;
-                    }
-                    if (mv is int)
-                    {
-                        int i = (int)mv;
+                    if (mv is int i)
                         return i;
-                    }
                 }
             }
             catch
@@ -351,7 +343,7 @@ namespace PortalRenderSpike
                     PhysGrabObject obj = kv.Key;
                     if (!obj || obj.rb == null || Time.time > kv.Value)
                     {
-                        (clear ?? (clear = new List<PhysGrabObject>())).Add(obj);
+                        (clear ??= new List<PhysGrabObject>()).Add(obj);
                         continue;
                     }
                     if (obj.transform.position.y > FallRescueY)
@@ -377,7 +369,7 @@ namespace PortalRenderSpike
                     obj.rb.velocity = Vector3.zero;
                     obj.rb.angularVelocity = Vector3.zero;
                     Plugin.Log.LogWarning($"[PortalRenderSpike] [FALL-RESCUE] '{obj.name}' fell to y={fallY:F1} after a portal pass; moved to the truck.");
-                    (clear ?? (clear = new List<PhysGrabObject>())).Add(obj);
+                    (clear ??= new List<PhysGrabObject>()).Add(obj);
                 }
                 if (clear != null)
                     foreach (PhysGrabObject obj in clear)
@@ -428,7 +420,7 @@ namespace PortalRenderSpike
             bool centerInOval = Mathf.Abs(z) < itemHalfDepth + 0.5f && Mathf.Abs(x) < 0.95f && Mathf.Abs(y) < 1.4f;
             // True when the portal faces mostly up or down (|dot| > 0.7); such portals open the
             // hole for a centred object without needing inbound speed.
-            bool heading = Mathf.Abs(Vector3.Dot(t.Portal.Quad.forward, Vector3.up)) > 0.7f;
+            bool facesUpOrDown = Mathf.Abs(Vector3.Dot(t.Portal.Quad.forward, Vector3.up)) > 0.7f;
             float velAlongEntry = ((obj.rb != null) ? Vector3.Dot(obj.rb.velocity, -t.Portal.Quad.forward) : 0f);
 
             bool heldThroughBinding = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
@@ -436,7 +428,7 @@ namespace PortalRenderSpike
             // happens before the wantHole test reads it.
             if (t.Parity == 1 && !heldThroughBinding && !heldThrough)
                 t.Parity = 0;
-            bool wantHole = (centerInOval && (heading || velAlongEntry > 0.1f || heldThroughBinding)) || t.Parity == 1;
+            bool wantHole = (centerInOval && (facesUpOrDown || velAlongEntry > 0.1f || heldThroughBinding)) || t.Parity == 1;
             if (wantHole && !t.HoleOpen)
             {
                 OpenTravellerHole(obj, t);
@@ -458,22 +450,21 @@ namespace PortalRenderSpike
                 t.Armed = true;
             UpdateRenderClone(obj, t, z);
 
-            bool enemyEscort = obj.GetComponentInParent<EnemyRigidbody>() != null;
+            bool isEnemy = obj.GetComponentInParent<EnemyRigidbody>() != null;
             bool centerInHalo = Mathf.Abs(x) < 0.65f && Mathf.Abs(y) < 1.1f;
-            bool fitsToCross = enemyEscort || t.WallOpened;
-            float itemSwapCD;
-            bool itemSwapBusy = itemTeleportCooldownUntil.TryGetValue(obj, out itemSwapCD) && Time.time < itemSwapCD;
-            bool entryWeld = t.Armed && z < -TravellerCrossEps && fitsToCross;
-            bool graceShortfall = heldThrough && z < -TravellerCrossEps && fitsToCross;
+            bool fitsToCross = isEnemy || t.WallOpened;
+            bool itemSwapBusy = itemTeleportCooldownUntil.TryGetValue(obj, out float itemSwapCD) && Time.time < itemSwapCD;
+            bool crossedFromFront = t.Armed && z < -TravellerCrossEps && fitsToCross;
+            bool crossedWhileHeld = heldThrough && z < -TravellerCrossEps && fitsToCross;
             // Swaps are spaced by 0.1 s per traveller and by a 0.25 s cooldown per object.
-            if ((entryWeld || graceShortfall) && !itemSwapBusy && Time.time - t.LastSwapTime > 0.1f)
+            if ((crossedFromFront || crossedWhileHeld) && !itemSwapBusy && Time.time - t.LastSwapTime > 0.1f)
             {
                 PortalLink other = GetOtherPortal(t.Portal);
                 if (other != null)
                 {
                     // The exit position is clamped into the 0.65 × 1.1 oval when the centre was
                     // outside it or when the swap comes from the grace path.
-                    bool clampedToHalo = graceShortfall || !centerInHalo;
+                    bool clampedToHalo = crossedWhileHeld || !centerInHalo;
                     float snapX = clampedToHalo ? Mathf.Clamp(x, -0.65f, 0.65f) : x;
                     float snapY = clampedToHalo ? Mathf.Clamp(y, -1.1f, 1.1f) : y;
                     TeleportPhysGrabObject(obj, t.Portal, other, obj.midPoint, snapX, snapY);
@@ -493,12 +484,11 @@ namespace PortalRenderSpike
                 }
             }
 
-            float itemHalfDepth2 = ItemForwardHalfExtent(obj, t.Portal);
             float crossVel = (obj.rb != null) ? Vector3.Dot(obj.rb.velocity, t.Portal.Quad.forward) : 0f;
             // This is the deep-penetration rescue. It runs when the object is more than its half
             // depth plus 0.3 m behind the plane, is not held, and is not already moving back out
             // at 0.25 m/s or faster.
-            if (obj.rb != null && z < -(itemHalfDepth2 + 0.3f) && t.Parity == 0 && !itemSwapBusy
+            if (obj.rb != null && z < -(itemHalfDepth + 0.3f) && t.Parity == 0 && !itemSwapBusy
                 && Time.time - t.LastSwapTime > 0.1f && crossVel < 0.25f)
             {
                 PortalLink other = GetOtherPortal(t.Portal);
@@ -561,8 +551,8 @@ namespace PortalRenderSpike
                     if (c != null) env.Add(c);
                 }
             }
-            bool holdingOffAxisObject = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
-            if (holdingOffAxisObject)
+            bool grabbed = obj.playerGrabbing != null && obj.playerGrabbing.Count > 0;
+            if (grabbed)
             {
                 if (portalA?.RimCollider != null)
                 {
@@ -656,7 +646,7 @@ namespace PortalRenderSpike
             float halfDepth = ItemForwardHalfExtent(obj, t.Portal);
             // A clone exists only while the object straddles the plane (|z| < half depth), and it
             // is destroyed otherwise.
-            if (exitPortal == null || !(Mathf.Abs(z) < halfDepth))
+            if (exitPortal == null || Mathf.Abs(z) >= halfDepth)
             {
                 if (t.RenderClone != null)
                 {

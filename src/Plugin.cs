@@ -570,6 +570,8 @@ namespace PortalRenderSpike
         private const float TeleportCooldownSeconds = 1.0f;
         private const float ProximityTeleportDepth = 0.4f;
         private const float ItemProximityTeleportDepth = 1.4f;
+        // The probes for the wall behind a portal start 0.7 in front of it and pass as far behind.
+        private const float WallProbeLength = 1.4f;
         private const float ItemPortalYSlack = 1.2f;
         private const float ExitInsetDistance = 0.8f;
         private const float MinExitSpeed = 1f;
