@@ -629,6 +629,11 @@ namespace PortalRenderSpike
             t.HoleOpen = false;
             t.HoleCols = Array.Empty<Collider>();
             t.IgnoredEnv.Clear();
+            DestroyRenderClone(t);
+        }
+
+        private void DestroyRenderClone(Traveller t)
+        {
             if (t.RenderClone != null)
             {
                 // The clone's slice-shader copies are its own, so they go with it.
@@ -648,14 +653,7 @@ namespace PortalRenderSpike
             // is destroyed otherwise.
             if (exitPortal == null || Mathf.Abs(z) >= halfDepth)
             {
-                if (t.RenderClone != null)
-                {
-                    foreach (Renderer r in t.RenderClone.GetComponentsInChildren<Renderer>())
-                        foreach (Material m in r.sharedMaterials)
-                            if (m != null && _sliceShader != null && m.shader == _sliceShader) Object.Destroy(m);
-                    Object.Destroy(t.RenderClone);
-                    t.RenderClone = null;
-                }
+                DestroyRenderClone(t);
                 return;
             }
             // A failed build is never retried for this traveller.
